@@ -1,0 +1,32 @@
+using ImageMagick;
+
+namespace PicSmaller.Services;
+
+internal static class MagickImageLoader
+{
+    public static MagickImage Load(string path)
+    {
+        return new MagickImage(path, CreateReadSettings());
+    }
+
+    public static MagickImageCollection LoadCollection(string path)
+    {
+        // The caller owns and must dispose the collection, even if Read throws after it is
+        // created.
+        var collection = new MagickImageCollection();
+        collection.Read(path, CreateReadSettings());
+        return collection;
+    }
+
+    /// <summary>
+    /// A fresh settings object per call keeps callers from sharing mutable state; a transparent
+    /// background keeps uncovered areas clear instead of filled.
+    /// </summary>
+    private static MagickReadSettings CreateReadSettings()
+    {
+        return new MagickReadSettings
+        {
+            BackgroundColor = MagickColors.Transparent
+        };
+    }
+}
