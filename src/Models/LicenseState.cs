@@ -14,7 +14,7 @@ public sealed record LicenseState(
     /// <summary>是否具备任何完整功能访问权限。</summary>
     public bool HasFullAccess => Status is LicenseStatus.TrialActive
                                           or LicenseStatus.Licensed
-                                          or LicenseStatus.OfflineGrace;
+                                          or LicenseStatus.Grace;
 
     /// <summary>是否处于试用生效期。</summary>
     public bool IsActiveTrial => Status == LicenseStatus.TrialActive;

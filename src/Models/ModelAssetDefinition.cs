@@ -38,4 +38,9 @@ public sealed class ModelAssetsMissingException : System.InvalidOperationExcepti
     /// <summary>抛出异常的缺失功能类型。</summary>
     public ModelFeature Feature { get; }
 
+    public ModelAssetsMissingException(ModelFeature feature)
+        : base($"The {feature} model files are missing.")
+    {
+        Feature = feature;
+    }
 }

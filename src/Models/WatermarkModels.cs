@@ -39,6 +39,6 @@ public sealed record ImageWatermarkRemovalResult(
 /// </summary>
 public sealed record ImageWatermarkRemovalProgress(
     string Stage,
-    int CompletedTileCount,
-    int TotalTileCount,
-    int MaskedPixelCount);
+    int CompletedTileCount = 0,
+    int TotalTileCount = 0,
+    int MaskedPixelCount = 0);

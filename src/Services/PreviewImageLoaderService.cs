@@ -102,7 +102,7 @@ public sealed class PreviewImageLoaderService
         settings.SetDefines(new HeicReadDefines
         {
             ChromaUpsampling = maxPixelDimension <= 800
-                ? HeicChromaUpsampling.Nearest
+                ? HeicChromaUpsampling.NearestNeighbor
                 : HeicChromaUpsampling.Bilinear
         });
         return LoadStaticWithMagick(path, maxPixelDimension, cancellationToken, settings);

@@ -1,4 +1,3 @@
-using PicSmaller.Licensing;
 using System;
 using System.IO;
 using System.Runtime.Versioning;

@@ -14,7 +14,6 @@ using CommunityToolkit.Mvvm.Input;
 using Material.Icons;
 using PicSmaller.Models;
 using PicSmaller.Services;
-using PicSmaller.Services.Automation;
 using Microsoft.ML.OnnxRuntime;
 
 namespace PicSmaller.ViewModels;

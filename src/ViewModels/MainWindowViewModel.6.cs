@@ -14,7 +14,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using UploadAnything.Services;
 
 namespace PicSmaller.ViewModels;
 

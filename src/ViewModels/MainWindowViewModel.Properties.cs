@@ -10,7 +10,6 @@ using PicSmaller.Services;
 using System;
 using System.Linq;
 using System.Net.Http;
-using UploadAnything.Services;
 
 namespace PicSmaller.ViewModels;
 

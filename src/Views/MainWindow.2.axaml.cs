@@ -16,41 +16,6 @@ namespace PicSmaller.Views
 {
     public partial class MainWindow : Window
     {
-        private static readonly int[] AppLogoPixelSizes =
-        [
-            32,
-            40,
-            48,
-            56,
-            64,
-            72,
-            80,
-            96,
-            128
-        ];
-
-        public MainWindow()
-        {
-            InitializeComponent();
-            // This handler is registered per class, so it fires for every Window whose state
-            // changes; the property check keeps it to WindowState.
-            WindowStateProperty.Changed.AddClassHandler<Window>((_, args) =>
-            {
-                if (args.Property == WindowStateProperty)
-                {
-                    UpdateWindowChromeState();
-                }
-            });
-            Opened += (_, _) => UpdateAppLogoForRenderScaling();
-            ScalingChanged += (_, _) => UpdateAppLogoForRenderScaling();
-            // On close the window owns and disposes the scaled logo bitmap and, when it is
-            // disposable, the view model.
-            Closed += (_, _) =>
-            {
-                _appLogoBitmap?.Dispose();
-                (DataContext as IDisposable)?.Dispose();
-            };
-        }
 
         /// <summary>
         /// async void because it is an event handler; awaits run on the UI thread, and any
