@@ -1,0 +1,36 @@
+using PicSmaller.Services;
+
+namespace PicSmaller.Tests;
+
+public sealed class LocalizationTests
+{
+    [Theory]
+    [InlineData("zh-Hant-CN", "zh-TW")]
+    [InlineData("zh-HK", "zh-TW")]
+    [InlineData("zh", "zh-CN")]
+    [InlineData("pt_br", "pt-BR")]
+    [InlineData("pt-PT", "en")]
+    [InlineData("xx-YY", "en")]
+    [InlineData(null, "en")]
+    public void ResolveLanguage_MapsCulturesToSupportedCodes(string? culture, string expected)
+    {
+        Assert.Equal(expected, LocalizationService.ResolveLanguage(culture));
+    }
+
+    [Fact]
+    public void T_FallsBackToEnglishThenKey_AndFormatFillsNamedPlaceholders()
+    {
+        var localization = new LocalizationService();
+        localization.SetLanguage("ja");
+
+        // No ja.json ships, so the English file copied beside the assembly answers.
+        Assert.Equal("ja", localization.CurrentLanguage);
+        Assert.Equal("PicSmaller", localization.T("app.title"));
+        Assert.Equal("no.such.key", localization.T("no.such.key"));
+
+        var text = localization.Format("pixelArt.palette.imported", ("count", 16), ("name", "Pico8"));
+        Assert.Contains("Pico8", text);
+        Assert.Contains("16", text);
+        Assert.DoesNotContain("{", text);
+    }
+}
