@@ -19,6 +19,6 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         string Dimensions,
         long Bytes,
         bool IsAnimated,
-        ImageContentMapping ContentMapping,
+        ImageContentMapping? ContentMapping,
         ProcessedResultSnapshot PreviousResult);
 }

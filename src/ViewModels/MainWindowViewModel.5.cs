@@ -194,7 +194,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                 OnProcessingStateChanged();
                 // Still images run before animated ones, and within each group smaller files run
                 // first, so quick results show up early and the heavy items come last.
-                var processingQueue = files.OrderBy(file => file.IsAnimated).ThenBy(file => file.SizeBytes).ToList();
+                var processingQueue = files.OrderBy(file => file.IsAnimated).ThenBy(file => file.OriginalBytes).ToList();
 
                 var nextIndex = -1;
                 var completedCount = 0;
@@ -225,12 +225,10 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                         }
                         catch (OperationCanceledException)
                         {
-                            // A cancelled file is rolled back to having no processed result and a
-                            // full content mapping before the exception goes on. The first
+                            // A cancelled file is rolled back to the result it had before the
+                            // batch before the exception goes on. The first
                             // cancellation faults its worker, and Task.WhenAll then surfaces it.
-                            file.ProcessedPath = null;
-                            file.ContentMapping = ImageContentMapping.Full;
-                            RestoreFileStatus(file);
+                            RestoreCanceledFile(file, operationInputs[file]);
                             throw;
                         }
 
@@ -392,7 +390,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
         private async Task ResizeImageFileAsync(ImageFileItem item, OperationInput input, ImageResizeOptions options, CancellationToken cancellationToken)
         {
-            ActionDescription = _localizationService.Format("status.resizingImage", new("name", item.Name));
+            ActionDescription = _localizationService.Format("status.resizingImage", ("name", item.Name));
             try
             {
                 var result = await _imageResizeService.ResizeAsync(input.Path, options, cancellationToken);
@@ -408,8 +406,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                     FormatDimensions(result.ProcessedWidth, result.ProcessedHeight),
                     new FileInfo(result.OutputPath).Length,
                     input.IsAnimated,
-                    preferProcessedFormat: false,
-                    preferProcessedDimensions: true);
+                    formatChangeIsExpected: false,
+                    dimensionsChangeIsExpected: true);
                 item.ProcessedOperation = "Resize";
                 // The resize mapping is composed with the mapping the input already had, so an
                 // earlier crop or resize stays traceable to the original pixels.
@@ -445,7 +443,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
         private async Task CompressImageFileAsync(ImageFileItem item, OperationInput input, ImageCompressionOptions options, CancellationToken cancellationToken)
         {
-            ActionDescription = _localizationService.Format("status.compressingImage", new("name", item.Name));
+            ActionDescription = _localizationService.Format("status.compressingImage", ("name", item.Name));
             try
             {
                 var result = await _imageCompressionService.CompressAsync(input.Path, options, cancellationToken);
@@ -457,8 +455,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                     input.Dimensions,
                     result.CompressedBytes,
                     input.IsAnimated,
-                    preferProcessedFormat: false,
-                    preferProcessedDimensions: false);
+                    formatChangeIsExpected: false,
+                    dimensionsChangeIsExpected: false);
                 item.ProcessedOperation = "Compress";
                 // Compression keeps the geometry, so the content mapping from the input carries
                 // over unchanged.
@@ -496,7 +494,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
         private async Task CropImageFileAsync(ImageFileItem item, OperationInput input, ImageCropOptions options, CancellationToken cancellationToken)
         {
-            ActionDescription = _localizationService.Format("status.croppingImage", new("name", item.Name));
+            ActionDescription = _localizationService.Format("status.croppingImage", ("name", item.Name));
             try
             {
                 var result = await _imageResizeService.CropAsync(input.Path, options, cancellationToken);
@@ -508,8 +506,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                     FormatDimensions(result.ProcessedWidth, result.ProcessedHeight),
                     new FileInfo(result.OutputPath).Length,
                     input.IsAnimated,
-                    preferProcessedFormat: false,
-                    preferProcessedDimensions: true);
+                    formatChangeIsExpected: false,
+                    dimensionsChangeIsExpected: true);
                 item.ProcessedOperation = "Crop";
                 item.ProcessedContentMapping = ComposeContentMapping(input, result.ContentMapping, result.OriginalWidth, result.OriginalHeight);
                 item.KeptOriginalResult = result.KeptOriginal;
@@ -538,7 +536,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
         private async Task ConvertImageFileAsync(ImageFileItem item, OperationInput input, ImageConversionOptions options, CancellationToken cancellationToken)
         {
-            ActionDescription = _localizationService.Format("status.convertingImage", new("name", item.Name));
+            ActionDescription = _localizationService.Format("status.convertingImage", ("name", item.Name));
             try
             {
                 var result = await _imageConversionService.ConvertAsync(input.Path, options, cancellationToken);
@@ -552,8 +550,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                     FormatDimensions(result.Width, result.Height),
                     new FileInfo(result.OutputPath).Length,
                     result.IsAnimated,
-                    preferProcessedFormat: true,
-                    preferProcessedDimensions: false);
+                    formatChangeIsExpected: true,
+                    dimensionsChangeIsExpected: false);
                 item.ProcessedOperation = "Convert";
                 item.ProcessedContentMapping = input.ContentMapping;
                 item.KeptOriginalResult = false;
@@ -582,7 +580,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
         private async Task WatermarkImageFileAsync(ImageFileItem item, OperationInput input, ImageWatermarkOptions options, CancellationToken cancellationToken)
         {
-            ActionDescription = _localizationService.Format("status.watermarkingImage", new("name", item.Name));
+            ActionDescription = _localizationService.Format("status.watermarkingImage", ("name", item.Name));
             try
             {
                 var result = await _imageWatermarkService.ApplyAsync(input.Path, options, cancellationToken);
@@ -594,8 +592,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                     FormatDimensions(result.Width, result.Height),
                     new FileInfo(result.OutputPath).Length,
                     result.IsAnimated,
-                    preferProcessedFormat: false,
-                    preferProcessedDimensions: false);
+                    formatChangeIsExpected: false,
+                    dimensionsChangeIsExpected: false);
                 item.ProcessedOperation = "Watermark";
                 item.ProcessedContentMapping = input.ContentMapping;
                 item.KeptOriginalResult = false;
@@ -624,7 +622,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
         private async Task GeneratePixelArtAsync(ImageFileItem item, OperationInput input, ImagePixelArtOptions options, CancellationToken cancellationToken)
         {
-            ActionDescription = _localizationService.Format("status.generatingPixelArtImage", new("name", item.Name));
+            ActionDescription = _localizationService.Format("status.generatingPixelArtImage", ("name", item.Name));
             try
             {
                 var result = await _imagePixelArtService.GenerateAsync(input.Path, options, cancellationToken);
@@ -636,8 +634,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                     FormatDimensions(result.Width, result.Height),
                     new FileInfo(result.OutputPath).Length,
                     result.IsAnimated,
-                    preferProcessedFormat: true,
-                    preferProcessedDimensions: true);
+                    formatChangeIsExpected: true,
+                    dimensionsChangeIsExpected: true);
                 item.ProcessedOperation = "PixelArt";
                 item.ProcessedContentMapping = input.ContentMapping;
                 item.KeptOriginalResult = false;
@@ -670,7 +668,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             ImageBackgroundRemovalOptions options,
             CancellationToken cancellationToken)
         {
-            ActionDescription = _localizationService.Format("status.removingBackgroundImage", new("name", item.Name));
+            ActionDescription = _localizationService.Format("status.removingBackgroundImage", ("name", item.Name));
             var keepBusyForRetry = false;
             try
             {
@@ -682,9 +680,9 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                     "png",
                     FormatDimensions(result.Width, result.Height),
                     new FileInfo(result.OutputPath).Length,
-                    isAnimated: false,
-                    preferProcessedFormat: true,
-                    preferProcessedDimensions: false);
+                    outputIsAnimated: false,
+                    formatChangeIsExpected: true,
+                    dimensionsChangeIsExpected: false);
                 item.ProcessedOperation = "RemoveBackground";
                 item.ProcessedContentMapping = input.ContentMapping;
                 item.KeptOriginalResult = false;
@@ -726,7 +724,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             ImageWatermarkRemovalOptions options,
             CancellationToken cancellationToken)
         {
-            ActionDescription = _localizationService.Format("status.removingWatermarkImage", new("name", item.Name));
+            ActionDescription = _localizationService.Format("status.removingWatermarkImage", ("name", item.Name));
             var keepBusyForRetry = false;
             // Progress<T> raises its callback on the context it was created in, so updates to the
             // file text reach the UI thread.
@@ -766,9 +764,9 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                     "png",
                     FormatDimensions(result.Width, result.Height),
                     new FileInfo(result.OutputPath).Length,
-                    isAnimated: false,
-                    preferProcessedFormat: true,
-                    preferProcessedDimensions: false);
+                    outputIsAnimated: false,
+                    formatChangeIsExpected: true,
+                    dimensionsChangeIsExpected: false);
                 item.ProcessedOperation = "RemoveWatermark";
                 item.ProcessedContentMapping = input.ContentMapping;
                 item.KeptOriginalResult = false;

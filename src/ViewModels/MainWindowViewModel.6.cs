@@ -49,9 +49,9 @@ partial class MainWindowViewModel
                 "png",
                 FormatDimensions(result.Width, result.Height),
                 new FileInfo(result.OutputPath).Length,
-                keepOriginal: false,
-                hasTarget: true,
-                hasImprovement: true);
+                outputIsAnimated: false,
+                formatChangeIsExpected: true,
+                dimensionsChangeIsExpected: true);
             item.ProcessedOperation = "Upscale";
             // Upscaling keeps the content mapping of its input unchanged, so later steps still map
             // back to the same source region.

@@ -20,7 +20,7 @@ public sealed record MembershipDialogViewModel(
     string CurrentDeviceText,
     string CloseText,
     IReadOnlyList<MembershipDeviceViewModel> Devices,
-    string? ErrorMessage,
+    string? ErrorMessage = null,
     bool IsLoading = false)
 {
     public bool HasError => !string.IsNullOrWhiteSpace(ErrorMessage);

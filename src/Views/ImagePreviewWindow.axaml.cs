@@ -81,8 +81,8 @@ public partial class ImagePreviewWindow : Window
         // the wheel always drives the shared zoom.
         OriginalViewport.AddHandler(InputElement.PointerWheelChangedEvent, Viewport_PointerWheelChanged, RoutingStrategies.Tunnel);
         ProcessedViewport.AddHandler(InputElement.PointerWheelChangedEvent, Viewport_PointerWheelChanged, RoutingStrategies.Tunnel);
-        _originalAnimationTimer.Tick += OriginalAnimationTimer_Tick;
-        _processedAnimationTimer.Tick += ProcessedAnimationTimer_Tick;
+        _originalAnimationTimer.Tick += OnOriginalAnimationTick;
+        _processedAnimationTimer.Tick += OnProcessedAnimationTick;
         // Called again after the text is assigned, so the tooltips for maximize and full screen
         // get real strings.
         UpdateWindowChromeState();
@@ -268,8 +268,8 @@ public partial class ImagePreviewWindow : Window
 
             // Fire-and-forget: GIF frame loading and the HEIF upgrade run after the first preview
             // is already visible. Each one checks the same token.
-            _ = UpgradeOriginalAnimationAsync(cancellationToken);
-            _ = UpgradeProcessedAnimationAsync(cancellationToken);
+            _ = LoadOriginalAnimationAsync(cancellationToken);
+            _ = LoadProcessedAnimationAsync(cancellationToken);
             if (useFastHeifPreview)
             {
                 _ = UpgradeHeifPreviewPairAsync(cancellationToken);
@@ -361,8 +361,6 @@ public partial class ImagePreviewWindow : Window
             StartOriginalAnimation();
             StartProcessedAnimation();
             ApplySharedZoom();
-            _ = UpgradeOriginalAnimationAsync(cancellationToken);
-            _ = UpgradeProcessedAnimationAsync(cancellationToken);
         }
         catch (OperationCanceledException)
         {
@@ -418,68 +416,6 @@ public partial class ImagePreviewWindow : Window
             $"{_text.Processed}  ·  {processedDimensions}  ·  {processedSize}";
     }
 
-    private async Task UpgradeOriginalAnimationAsync(CancellationToken cancellationToken)
-    {
-        try
-        {
-            if (!ImageOperationService.IsGif(_originalPath) || _originalData is null)
-            {
-                return;
-            }
-
-            PreviewAnimationDecoder decoder = new(_originalPath);
-            PreviewImageFrame firstFrame = await Task.Run(decoder.ReadNext, cancellationToken);
-            cancellationToken.ThrowIfCancellationRequested();
-
-            // Decoding starts at the frame count the preview already holds and reads up to the
-            // decoder's FrameCount, appending each frame. The first frame read is kept aside
-            // rather than appended here.
-            for (int i = _originalData.Frames.Count; i < decoder.FrameCount; i++)
-            {
-                PreviewImageFrame nextFrame = await Task.Run(decoder.ReadNext, cancellationToken);
-                cancellationToken.ThrowIfCancellationRequested();
-                _originalData.AddFrame(nextFrame);
-            }
-
-            // The decoder and held-back frame are published only after every remaining frame has
-            // been read. A cancel or failure partway leaves both fields null and the animation
-            // runs on whatever frames were added.
-            _originalAnimationDecoder = decoder;
-            _originalAnimationFrame = firstFrame;
-        }
-        catch
-        {
-        }
-    }
-
-    private async Task UpgradeProcessedAnimationAsync(CancellationToken cancellationToken)
-    {
-        try
-        {
-            if (!ImageOperationService.IsGif(_processedPath) || _processedData is null)
-            {
-                return;
-            }
-
-            PreviewAnimationDecoder decoder = new(_processedPath);
-            PreviewImageFrame firstFrame = await Task.Run(decoder.ReadNext, cancellationToken);
-            cancellationToken.ThrowIfCancellationRequested();
-
-            for (int i = _processedData.Frames.Count; i < decoder.FrameCount; i++)
-            {
-                PreviewImageFrame nextFrame = await Task.Run(decoder.ReadNext, cancellationToken);
-                cancellationToken.ThrowIfCancellationRequested();
-                _processedData.AddFrame(nextFrame);
-            }
-
-            _processedAnimationDecoder = decoder;
-            _processedAnimationFrame = firstFrame;
-        }
-        catch
-        {
-        }
-    }
-
     private void StartOriginalAnimation()
     {
         _originalFrameIndex = 0;
@@ -501,100 +437,6 @@ public partial class ImagePreviewWindow : Window
         {
             _processedAnimationTimer.Interval = _processedData.Frames[0].Delay;
             _processedAnimationTimer.Start();
-        }
-    }
-
-    private async void OriginalAnimationTimer_Tick(object? sender, EventArgs e)
-    {
-        if (_originalData is null)
-        {
-            return;
-        }
-
-        if (_originalData.Frames.Count > 0)
-        {
-            // The modulo wraps playback to frame 0. It is taken against the current count because
-            // background decoding can grow the frame list between ticks.
-            _originalFrameIndex = (_originalFrameIndex + 1) % _originalData.Frames.Count;
-            OriginalImage.Source = _originalData.Frames[_originalFrameIndex].Bitmap;
-            _originalAnimationTimer.Interval = _originalData.Frames[_originalFrameIndex].Delay;
-        }
-
-        if (_originalAnimationDecoder is null)
-        {
-            return;
-        }
-
-        // Once the decoder can reset, the held-back first frame is appended once and the decoder
-        // is rewound. The tick then returns without reading.
-        if (_originalAnimationDecoder.CanReset)
-        {
-            if (_originalAnimationFrame is not null)
-            {
-                _originalData.AddFrame(_originalAnimationFrame);
-                _originalAnimationFrame = null;
-            }
-
-            _originalAnimationDecoder.Reset();
-            return;
-        }
-
-        try
-        {
-            // ReadNext runs off the UI thread. Any failure disposes and drops the decoder, and
-            // playback continues over the frames already collected.
-            PreviewImageFrame nextFrame = await Task.Run(_originalAnimationDecoder.ReadNext);
-            _originalData.AddFrame(nextFrame);
-            _originalAnimationTimer.Interval = nextFrame.Delay;
-        }
-        catch
-        {
-            _originalAnimationDecoder.Dispose();
-            _originalAnimationDecoder = null;
-        }
-    }
-
-    private async void ProcessedAnimationTimer_Tick(object? sender, EventArgs e)
-    {
-        if (_processedData is null)
-        {
-            return;
-        }
-
-        if (_processedData.Frames.Count > 0)
-        {
-            _processedFrameIndex = (_processedFrameIndex + 1) % _processedData.Frames.Count;
-            ProcessedImage.Source = _processedData.Frames[_processedFrameIndex].Bitmap;
-            _processedAnimationTimer.Interval = _processedData.Frames[_processedFrameIndex].Delay;
-        }
-
-        if (_processedAnimationDecoder is null)
-        {
-            return;
-        }
-
-        if (_processedAnimationDecoder.CanReset)
-        {
-            if (_processedAnimationFrame is not null)
-            {
-                _processedData.AddFrame(_processedAnimationFrame);
-                _processedAnimationFrame = null;
-            }
-
-            _processedAnimationDecoder.Reset();
-            return;
-        }
-
-        try
-        {
-            PreviewImageFrame nextFrame = await Task.Run(_processedAnimationDecoder.ReadNext);
-            _processedData.AddFrame(nextFrame);
-            _processedAnimationTimer.Interval = nextFrame.Delay;
-        }
-        catch
-        {
-            _processedAnimationDecoder.Dispose();
-            _processedAnimationDecoder = null;
         }
     }
 

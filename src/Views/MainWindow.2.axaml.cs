@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
@@ -111,7 +112,7 @@ namespace PicSmaller.Views
             var canDrop = DataContext is MainWindowViewModel { CanInteractWithFiles: true };
             // Copy is offered only for file payloads while interaction is allowed; other data
             // shows as not droppable.
-            e.DragEffects = canDrop && e.Data.Contains(DataFormats.Files)
+            e.DragEffects = canDrop && e.DataTransfer.Contains(DataFormat.File)
                 ? DragDropEffects.Copy
                 : DragDropEffects.None;
             e.Handled = true;
@@ -119,7 +120,7 @@ namespace PicSmaller.Views
 
         private async void OnDrop(object? sender, DragEventArgs e)
         {
-            if (DataContext is MainWindowViewModel { CanInteractWithFiles: true } && e.Data.GetFiles() is { } storageItems)
+            if (DataContext is MainWindowViewModel { CanInteractWithFiles: true } && e.DataTransfer.TryGetFiles() is { } storageItems)
             {
                 await AddStorageItemsAsync(storageItems);
             }
@@ -143,7 +144,7 @@ namespace PicSmaller.Views
                 return;
             }
 
-            if (await clipboard.GetDataAsync(DataFormats.Files) is IEnumerable<IStorageItem> storageItems)
+            if (await clipboard.TryGetFilesAsync() is { } storageItems)
             {
                 await AddStorageItemsAsync(storageItems);
                 // Handled is set only when the clipboard held files, so a text paste still reaches

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Material.Icons;
@@ -44,11 +45,11 @@ namespace PicSmaller.Views
             // Thumbnail
             var thumbnailButton = new Button();
             thumbnailButton.Classes.Add("thumbnailButton");
-            thumbnailButton.Bind(Button.CommandProperty, RootBinding("OpenPreviewCommand"));
-            // An empty binding passes the row item itself as the command parameter, so the command
-            // knows which file to open.
-            thumbnailButton.Bind(Button.CommandParameterProperty, new Binding());
-            thumbnailButton.Bind(ToolTip.TipProperty, new Binding("ThumbnailToolTip"));
+            thumbnailButton.Click += PreviewFileButton_Click;
+            // An empty binding passes the row item itself as the Tag, so the handler knows which
+            // file to open.
+            thumbnailButton.Bind(Control.TagProperty, new Binding());
+            thumbnailButton.Bind(ToolTip.TipProperty, RootBinding("PreviewText"));
             grid.Children.Add(thumbnailButton);
 
             var thumbnailFrame = new Border
@@ -72,15 +73,15 @@ namespace PicSmaller.Views
             // can look the thumbnail up by name; the Name property alone does not add it to that
             // scope.
             nameScope.Register("ThumbnailPreview", thumbnail);
-            thumbnail.Bind(ThumbnailImage.SourcePathProperty, new Binding("ThumbnailSourcePath"));
+            thumbnail.Bind(ThumbnailImage.SourcePathProperty, new Binding("ThumbnailPath"));
             thumbnailGrid.Children.Add(thumbnail);
 
             var placeholder = new Grid();
             // The placeholder follows the thumbnail control's own HasImage, not the row item, so
             // it hides as soon as the image has loaded and comes back if loading fails.
             placeholder.Bind(Visual.IsVisibleProperty, new Binding("!HasImage") { Source = thumbnail });
-            placeholder.Children.Add(CreatePlaceholderIcon(MaterialIconKind.Image, "IsImage"));
-            placeholder.Children.Add(CreatePlaceholderIcon(MaterialIconKind.FileDocument, "IsDocument"));
+            placeholder.Children.Add(CreatePlaceholderIcon(MaterialIconKind.Image, "IsNotPdf"));
+            placeholder.Children.Add(CreatePlaceholderIcon(MaterialIconKind.FileDocument, "IsPdf"));
             thumbnailGrid.Children.Add(placeholder);
 
             // File name
@@ -91,14 +92,14 @@ namespace PicSmaller.Views
             };
             Grid.SetColumn(fileName, 1);
             fileName.Classes.Add("fileRowText");
-            fileName.Bind(TextBlock.TextProperty, new Binding("FileName"));
-            fileName.Bind(ToolTip.TipProperty, new Binding("FileName"));
+            fileName.Bind(TextBlock.TextProperty, new Binding("Name"));
+            fileName.Bind(ToolTip.TipProperty, new Binding("Name"));
             grid.Children.Add(fileName);
 
             // Size, dimensions and format
-            grid.Children.Add(CreateMetricColumn(2, "OriginalSizeText", "IsSizePositive", "IsSizeNegative", "ProcessedSizeText"));
-            grid.Children.Add(CreateMetricColumn(3, "OriginalDimensionsText", "IsDimensionsPositive", "IsDimensionsNegative", "ProcessedDimensionsText"));
-            grid.Children.Add(CreateMetricColumn(4, "OriginalFormatText", "IsFormatPositive", "IsFormatNegative", "ProcessedFormatText"));
+            grid.Children.Add(CreateMetricColumn(2, "OriginalSize", "IsSizeChangePositive", "IsSizeChangeNegative", "ProcessedSize"));
+            grid.Children.Add(CreateMetricColumn(3, "Dimensions", "IsDimensionsChangePositive", "IsDimensionsChangeNegative", "ProcessedDimensions"));
+            grid.Children.Add(CreateMetricColumn(4, "Format", "IsFormatChangePositive", "IsFormatChangeNegative", "ProcessedFormat"));
 
             // Status
             var status = new Grid
@@ -124,7 +125,7 @@ namespace PicSmaller.Views
             // The spinner spans both status rows so it stays centred next to the status text and
             // its detail line.
             Grid.SetRowSpan(spinner, 2);
-            spinner.Bind(Visual.IsVisibleProperty, new Binding("IsProcessing"));
+            spinner.Bind(Visual.IsVisibleProperty, new Binding("IsBusy"));
             spinner.Bind(LoadingSpinner.StrokeProperty, new Binding("StatusBrush"));
             status.Children.Add(spinner);
 
@@ -135,9 +136,9 @@ namespace PicSmaller.Views
             };
             Grid.SetColumn(statusText, 1);
             statusText.Classes.Add("fileRowText");
-            statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+            statusText.Bind(TextBlock.TextProperty, new Binding("Status"));
             statusText.Bind(TextBlock.ForegroundProperty, new Binding("StatusBrush"));
-            statusText.Bind(ToolTip.TipProperty, new Binding("StatusText"));
+            statusText.Bind(ToolTip.TipProperty, new Binding("Status"));
             status.Children.Add(statusText);
 
             var statusDetail = new TextBlock
@@ -151,9 +152,9 @@ namespace PicSmaller.Views
             Grid.SetColumn(statusDetail, 1);
             statusDetail.Classes.Add("fileRowText");
             statusDetail.Classes.Add("caption");
-            statusDetail.Bind(TextBlock.TextProperty, new Binding("StatusDetail"));
-            statusDetail.Bind(TextBlock.ForegroundProperty, new Binding("StatusDetailBrush"));
-            statusDetail.Bind(ToolTip.TipProperty, new Binding("StatusDetail"));
+            statusDetail.Bind(TextBlock.TextProperty, new Binding("OperationInfo"));
+            statusDetail.Bind(TextBlock.ForegroundProperty, new Binding("OperationInfoBrush"));
+            statusDetail.Bind(ToolTip.TipProperty, new Binding("OperationInfo"));
             status.Children.Add(statusDetail);
 
             // Actions
@@ -166,17 +167,17 @@ namespace PicSmaller.Views
             Grid.SetColumn(actions, 6);
             grid.Children.Add(actions);
 
-            var previewButton = CreateRowActionButton("previewActionButton", MaterialIconKind.Eye, "PreviewButtonToolTip");
+            var previewButton = CreateRowActionButton("previewActionButton", MaterialIconKind.Eye, "PreviewText");
             previewButton.Click += PreviewFileButton_Click;
             // The Tag carries the row item, and the click handlers read the file from it.
             previewButton.Bind(Control.TagProperty, new Binding());
-            previewButton.Bind(InputElement.IsEnabledProperty, new Binding("CanPreview"));
+            previewButton.Bind(InputElement.IsEnabledProperty, new Binding("CanPreviewProcessedOutput"));
             actions.Children.Add(previewButton);
 
-            var saveAsButton = CreateRowActionButton("saveActionButton", MaterialIconKind.ContentSaveEdit, "SaveAsButtonToolTip");
+            var saveAsButton = CreateRowActionButton("saveActionButton", MaterialIconKind.ContentSaveEdit, "SaveAsText");
             saveAsButton.Click += SaveFileAsButton_Click;
             saveAsButton.Bind(Control.TagProperty, new Binding());
-            saveAsButton.Bind(InputElement.IsEnabledProperty, new Binding("CanSave"));
+            saveAsButton.Bind(InputElement.IsEnabledProperty, new Binding("CanSaveProcessedOutput"));
             actions.Children.Add(saveAsButton);
 
             // The fixed 32 by 32 host without clipping lets the crown badge, shifted 3 pixels
@@ -189,13 +190,13 @@ namespace PicSmaller.Views
             };
             actions.Children.Add(overwriteHost);
 
-            var overwriteButton = CreateRowActionButton("overwriteActionButton", MaterialIconKind.ContentSave, "OverwriteButtonToolTip");
+            var overwriteButton = CreateRowActionButton("overwriteActionButton", MaterialIconKind.ContentSave, "OverwriteSaveText");
             // The membershipRequired class follows the view model flag; the button stays enabled
-            // by HasResult, and the class only changes its styling.
-            overwriteButton.BindClass("membershipRequired", RootBinding("IsMembershipRequired"), null);
+            // by CanSaveProcessedOutput, and the class only changes its styling.
+            overwriteButton.BindClass("membershipRequired", RootBinding("NeedsLicenseActivation"), null);
             overwriteButton.Click += OverwriteSaveButton_Click;
             overwriteButton.Bind(Control.TagProperty, new Binding());
-            overwriteButton.Bind(InputElement.IsEnabledProperty, new Binding("HasResult"));
+            overwriteButton.Bind(InputElement.IsEnabledProperty, new Binding("CanSaveProcessedOutput"));
             // The icon is only recentred when CreateRowActionButton has set a MaterialIcon as
             // content, which it currently always does.
             if (overwriteButton.Content is MaterialIcon overwriteIcon)
@@ -212,7 +213,7 @@ namespace PicSmaller.Views
                 RenderTransform = new TranslateTransform { X = 3d, Y = -3d }
             };
             membershipBadge.Classes.Add("membershipBadge");
-            membershipBadge.Bind(Visual.IsVisibleProperty, RootBinding("IsMembershipRequired"));
+            membershipBadge.Bind(Visual.IsVisibleProperty, RootBinding("NeedsLicenseActivation"));
             membershipBadge.Child = new MaterialIcon
             {
                 Kind = MaterialIconKind.Crown,
@@ -224,10 +225,10 @@ namespace PicSmaller.Views
             };
             overwriteHost.Children.Add(membershipBadge);
 
-            var removeButton = CreateRowActionButton("removeActionButton", MaterialIconKind.Close, "RemoveButtonToolTip");
+            var removeButton = CreateRowActionButton("removeActionButton", MaterialIconKind.Close, "RemoveFromListText");
             removeButton.Bind(Button.CommandProperty, RootBinding("RemoveFileCommand"));
             removeButton.Bind(Button.CommandParameterProperty, new Binding());
-            removeButton.Bind(InputElement.IsEnabledProperty, new Binding("CanRemove"));
+            removeButton.Bind(InputElement.IsEnabledProperty, new Binding("CanOperate"));
             actions.Children.Add(removeButton);
 
             return row;
@@ -286,7 +287,7 @@ namespace PicSmaller.Views
             // The hasValue, positive and negative classes are toggled by bindings, so the styles
             // decide how the processed value looks, for example a different colour when it got
             // better or worse.
-            processed.BindClass("hasValue", new Binding("HasResult"), null);
+            processed.BindClass("hasValue", new Binding("HasProcessedOutput"), null);
             processed.BindClass("positive", new Binding(positivePath), null);
             processed.BindClass("negative", new Binding(negativePath), null);
             processed.Bind(TextBlock.TextProperty, new Binding(processedPath));

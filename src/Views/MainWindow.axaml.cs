@@ -35,6 +35,8 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        FileList.ItemsPanel = CreateVerticalItemsPanel();
+        FileList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ImageFileItem>((item, scope) => BuildFileRow(item, scope));
         MacWindowControls.IsVisible = OperatingSystem.IsMacOS();
         WindowsWindowControls.IsVisible = OperatingSystem.IsWindows();
         PropertyChanged += (_, args) =>
