@@ -18,3 +18,10 @@ public sealed record SoftwareUpdateInfo(
 /// <param name="IsHeading">是否为标题段落。</param>
 /// <param name="IsBullet">是否为列表项。</param>
 public sealed record ReleaseNoteBlock(string Text, bool IsHeading, bool IsBullet);
+
+/// <summary>Update download progress; a null total means the size is unknown.</summary>
+public sealed record SoftwareUpdateProgress(long DownloadedBytes, long? TotalBytes)
+{
+    /// <summary>Downloaded share of the total (0-100); 0 while the total is unknown or zero.</summary>
+    public double Percentage => TotalBytes > 0 ? (DownloadedBytes * 100.0 / TotalBytes.Value) : 0;
+}
