@@ -215,6 +215,34 @@ namespace PicSmaller.Views
         }
 
         /// <summary>
+        /// A build with an update server checks once after the window opens and offers a newer
+        /// version in the update dialog; a failed check is silent, as the next start checks again.
+        /// </summary>
+        private async Task CheckForSoftwareUpdateAsync()
+        {
+            try
+            {
+                if (DataContext is not MainWindowViewModel viewModel
+                    || Services.SoftwareUpdateService.CreateDefault() is not { } updateService
+                    || await updateService.CheckForUpdateAsync(CancellationToken.None) is not { } update)
+                {
+                    return;
+                }
+
+                await ShowAppDialogAsync(new SoftwareUpdateDialog(
+                    updateService,
+                    update,
+                    viewModel.CreateSoftwareUpdateDialogText(),
+                    updateService.GetDownloadedInstallerPath(update),
+                    updateService.GetSavedProgress(update)));
+            }
+            catch (Exception exception) when (exception is HttpRequestException or OperationCanceledException
+                or System.Text.Json.JsonException or InvalidOperationException)
+            {
+            }
+        }
+
+        /// <summary>
         /// Every dialog shown by the window goes through here so the dimming overlay is raised
         /// before the dialog opens and lowered in finally, even if the dialog task throws.
         /// </summary>

@@ -48,6 +48,7 @@ public partial class MainWindow : Window
         };
         DataContextChanged += OnDataContextChanged;
         Opened += (_, _) => UpdateAppLogoForRenderScaling();
+        Opened += async (_, _) => await CheckForSoftwareUpdateAsync();
         ScalingChanged += (_, _) => UpdateAppLogoForRenderScaling();
         // The window disposes its own DataContext when it closes.
         Closed += (_, _) =>
