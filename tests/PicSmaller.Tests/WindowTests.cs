@@ -1,0 +1,125 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using ImageMagick;
+using PicSmaller.Models;
+using PicSmaller.Services;
+using PicSmaller.ViewModels;
+using PicSmaller.Views;
+
+namespace PicSmaller.Tests;
+
+public sealed class WindowTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("picsmaller-window-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, recursive: true);
+
+    [AvaloniaFact]
+    public void Start_BuildsTheMainWindowWithItsViewModel()
+    {
+        var lifetime = new ClassicDesktopStyleApplicationLifetime();
+        new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
+
+        var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
+        window.Show();
+        var viewModel = Assert.IsType<MainWindowViewModel>(window.DataContext);
+        Assert.Equal(viewModel.AppTitle, window.Title);
+        Assert.True(viewModel.IsEmpty);
+        Assert.True(File.Exists(Path.Combine(TestApp.DataFolder, "PicSmaller", "settings.json")));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Files_AreAddedRemovedAndCleared_InTheWindowList()
+    {
+        var (window, viewModel) = OpenWindow();
+        var first = MakeImage("one.png", 40, 30);
+        var second = MakeImage("two.jpg", 30, 20);
+        var unsupported = Path.Combine(_folder, "notes.txt");
+        File.WriteAllText(unsupported, "text");
+
+        await viewModel.AddImageFilesAsync([first, second, unsupported]);
+        await WaitUntilAsync(() => viewModel.Files.All(file => !file.IsBusy));
+
+        Assert.Equal(["one.png", "two.jpg"], viewModel.Files.Select(file => file.Name));
+        Assert.Equal("40 x 30", viewModel.Files[0].Dimensions);
+        Assert.Equal(2, window.GetVisualDescendants().OfType<Border>().Count(border => border.Classes.Contains("fileRow")));
+
+        viewModel.RemoveFileCommand.Execute(viewModel.Files[0]);
+        Assert.Equal(["two.jpg"], viewModel.Files.Select(file => file.Name));
+        viewModel.ClearFilesCommand.Execute(null);
+        Assert.True(viewModel.IsEmpty);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void SettingsDialog_SavesTheChosenLanguage()
+    {
+        var (window, viewModel) = OpenWindow();
+        var settingsButton = window.GetVisualDescendants().OfType<Button>()
+            .Single(button => Equals(ToolTip.GetTip(button), viewModel.SettingsText));
+        settingsButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        var dialog = Assert.IsType<SettingsDialog>(Assert.Single(window.OwnedWindows));
+        var languages = dialog.FindControl<ComboBox>("LanguageComboBox")!;
+        languages.SelectedItem = languages.Items.OfType<SupportedLanguage>().Single(language => language.Code == "ja");
+        dialog.FindControl<Button>("SaveButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        Assert.Empty(window.OwnedWindows);
+        Assert.Equal("ja", new AppSettingsService(Path.Combine(_folder, "settings.json")).LoadOrCreate().Language);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ConfirmationDialog_ReturnsTrueOnlyForConfirm()
+    {
+        var owner = new Window();
+        owner.Show();
+
+        var confirmed = new ConfirmationDialog("Title", "Message", "Overwrite", "Cancel", ConfirmationDialogTone.Danger);
+        var confirmedResult = confirmed.ShowDialog<bool>(owner);
+        confirmed.FindControl<Button>("ConfirmButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.True(await confirmedResult);
+
+        var cancelled = new ConfirmationDialog("Title", "Message", "Save", "Cancel", ConfirmationDialogTone.Standard);
+        var cancelledResult = cancelled.ShowDialog<bool>(owner);
+        cancelled.FindControl<Button>("CancelButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.False(await cancelledResult);
+        owner.Close();
+    }
+
+    private (MainWindow Window, MainWindowViewModel ViewModel) OpenWindow()
+    {
+        var workspace = new TemporaryImageWorkspace(Path.Combine(_folder, "workspace"));
+        workspace.Initialize();
+        var settingsService = new AppSettingsService(Path.Combine(_folder, "settings.json"));
+        var viewModel = new MainWindowViewModel(workspace, settingsService, settingsService.LoadOrCreate() with { Language = "en" });
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        return (window, viewModel);
+    }
+
+    private string MakeImage(string name, int width, int height)
+    {
+        var path = Path.Combine(_folder, name);
+        using var image = new MagickImage(MagickColors.SteelBlue, (uint)width, (uint)height);
+        image.Write(path);
+        return path;
+    }
+
+    internal static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        for (var attempt = 0; attempt < 400 && !condition(); attempt++)
+        {
+            await Task.Delay(25);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        Assert.True(condition());
+    }
+}
