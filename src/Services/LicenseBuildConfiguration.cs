@@ -16,7 +16,7 @@ public sealed record LicenseBuildConfiguration(
     /// Returns null when any of the four values is empty, so a build without license metadata runs
     /// without licensing; values that are present but invalid throw instead.
     /// </summary>
-    public static LicenseBuildConfiguration Load()
+    public static LicenseBuildConfiguration? Load()
     {
         // An AssemblyMetadata value can be null, so it is stored as an empty string, which the
         // empty check then treats as missing.
