@@ -52,54 +52,7 @@ public partial class ActivationDialog : Window
         }
     }
 
-    private async void PrimaryButton_Click(object? sender, RoutedEventArgs e)
-    {
-        if (_viewModel == null || _activateAsync == null)
-        {
-            return;
-        }
-
-        // A second activation cancels the first, so at most one request is live and only the
-        // latest owns _activationCancellation.
-        _activationCancellation?.Cancel();
-        _activationCancellation?.Dispose();
-        var cancellation = new CancellationTokenSource();
-        _activationCancellation = cancellation;
-        var existingValidationMessage = _viewModel.ValidationMessage;
-        var existingPrimaryButtonText = PrimaryButton.Content;
-        try
-        {
-            _viewModel.IsBusy = true;
-            PrimaryButton.Content = _viewModel.Text.Activating;
-            await _activateAsync(LicenseCodeInput.Text ?? string.Empty, cancellation.Token);
-        }
-        catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
-        {
-            _viewModel.ValidationMessage = existingValidationMessage;
-        }
-        catch (Exception)
-        {
-            _viewModel.ValidationMessage = _viewModel.Text.NetworkFailed;
-        }
-        finally
-        {
-            // A newer click may have replaced the source already; clearing it only when it is
-            // still ours keeps the newer run's source reachable for Cancel and Close.
-            if (ReferenceEquals(_activationCancellation, cancellation))
-            {
-                _activationCancellation = null;
-            }
-            cancellation.Dispose();
-            // After Close the view model and button are left as they are, so a late completion
-            // cannot touch a closed window.
-            if (ReferenceEquals(DataContext, _viewModel) && !_isClosed)
-            {
-                _viewModel.IsBusy = false;
-                PrimaryButton.Content = existingPrimaryButtonText;
-                FocusCodeInput();
-            }
-        }
-    }
+    private void PrimaryButton_Click(object? sender, RoutedEventArgs e) => PerformActivationAsync();
 
     private void CancelButton_Click(object? sender, RoutedEventArgs e)
     {
@@ -124,9 +77,9 @@ public partial class ActivationDialog : Window
             return;
         }
 
-        // Enter is ignored while busy, so repeated key presses cannot restart an activation in
-        // progress.
-        if (e.Key == Key.Enter && _viewModel?.IsBusy != true)
+        // Enter is ignored while busy or while the button is disabled (no online activation), so
+        // a key press can neither restart an activation in progress nor bypass the button.
+        if (e.Key == Key.Enter && _viewModel is { IsBusy: false, IsPrimaryButtonEnabled: true })
         {
             PrimaryButton_Click(PrimaryButton, new RoutedEventArgs());
             e.Handled = true;
