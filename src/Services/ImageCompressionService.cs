@@ -285,6 +285,8 @@ public sealed class ImageCompressionService
                 // cjpeg reads PPM, so the source is decoded to raw PPM; the profile is saved to
                 // its own file and passed back to cjpeg with -icc.
                 using var image = MagickImageLoader.Load(sourcePath);
+                // The pixels are turned upright, since the orientation tag is stripped below.
+                image.AutoOrient();
                 // In mode "All", EXIF and other metadata are still lost on this path; only the
                 // colour profile survives.
                 var profile = options.Metadata == ImageColorProfilePolicy.KeepNone
@@ -389,8 +391,17 @@ public sealed class ImageCompressionService
             sourcePath
         ]);
 
-        await _processRunner.RunAsync(pngquantPath, [.. arguments], cancellationToken)
-            .ConfigureAwait(false);
+        try
+        {
+            await _processRunner.RunAsync(pngquantPath, [.. arguments], cancellationToken)
+                .ConfigureAwait(false);
+        }
+        catch (ExternalProcessException ex) when (ex.ExitCode == 99)
+        {
+            // Exit 99: the minimum quality is out of reach and nothing was written, so the
+            // original is kept.
+            File.Copy(sourcePath, outputPath, overwrite: true);
+        }
 
         if (!options.PngExtremeMode)
             return "pngquant";
@@ -610,6 +621,8 @@ public sealed class ImageCompressionService
     {
         var heifEncPath = _toolLocator.GetRequiredToolPath("libheif", "heif-enc");
         var quality = Clamp(options.HeifQuality, 1, 100);
+        // heif-enc reads only JPEG, PNG or Y4M, so the source is decoded to a PNG first.
+        var intermediatePath = _temporaryImageWorkspace.CreateTempImagePath(sourcePath, ".png");
         string[] arguments =
         [
             "--hevc",
@@ -617,10 +630,24 @@ public sealed class ImageCompressionService
             quality.ToString(),
             "-o",
             outputPath,
-            sourcePath
+            intermediatePath
         ];
 
-        await _processRunner.RunAsync(heifEncPath, arguments, cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await ImageOperationThread.RunAsync(() =>
+            {
+                using var image = MagickImageLoader.Load(sourcePath);
+                ImageColorProfilePolicy.Apply(image, options.Metadata);
+                image.Write(intermediatePath, MagickFormat.Png);
+            }, cancellationToken).ConfigureAwait(false);
+            await _processRunner.RunAsync(heifEncPath, arguments, cancellationToken).ConfigureAwait(false);
+        }
+        finally
+        {
+            DeleteOutput(intermediatePath);
+        }
+
         return "libheif";
     }
 
@@ -703,7 +730,8 @@ public sealed class ImageCompressionService
     {
         // Sequential access streams the pixels top to bottom, which is enough for a single
         // decode-then-encode pass.
-        using var image = Image.NewFromFile(sourcePath, access: Access.Sequential);
+        // Autorot turns the pixels upright and drops the orientation tag, which "keep" may strip.
+        using var image = Image.NewFromFile(sourcePath, access: Access.Sequential).Autorot();
         var saveOptions = CreateVipsSaveOptions(extension, options, image.Width, image.Height);
         image.WriteToFile(outputPath, saveOptions);
     }
@@ -760,6 +788,7 @@ public sealed class ImageCompressionService
         ImageCompressionOptions options)
     {
         using var image = MagickImageLoader.Load(sourcePath);
+        image.AutoOrient();
         ImageColorProfilePolicy.Apply(image, options.Metadata);
         // For ".png" and other unlisted extensions, the JPEG quality setting is used.
         image.Quality = (uint)Clamp(GetMagickQuality(extension, options), 1, 100);

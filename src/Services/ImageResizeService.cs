@@ -835,6 +835,7 @@ public sealed class ImageResizeService
             var cropX = Math.Max(0, ((int)image.Width - target.FinalCropWidth) / 2);
             var cropY = Math.Max(0, ((int)image.Height - target.FinalCropHeight) / 2);
             image.Crop(new MagickGeometry(cropX, cropY, (uint)target.FinalCropWidth, (uint)target.FinalCropHeight));
+            image.ResetPage();
         }
 
         if (target.PadWidth > 0 && target.PadHeight > 0)

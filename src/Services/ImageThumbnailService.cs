@@ -83,8 +83,8 @@ public sealed class ImageThumbnailService
                 // 128 and the aspect ratio is kept.
                 var pageSize = PDFtoImage.Conversion.GetPageSize(pdfStream);
                 var renderOptions = pageSize.Width >= pageSize.Height
-                    ? new PDFtoImage.RenderOptions(Width: ThumbnailPixelSize)
-                    : new PDFtoImage.RenderOptions(Height: ThumbnailPixelSize);
+                    ? new PDFtoImage.RenderOptions(Width: ThumbnailPixelSize, WithAspectRatio: true)
+                    : new PDFtoImage.RenderOptions(Height: ThumbnailPixelSize, WithAspectRatio: true);
 
                 // A second stream is opened because the first one has already been read by the
                 // page-size query.
