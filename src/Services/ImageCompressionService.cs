@@ -730,8 +730,9 @@ public sealed class ImageCompressionService
     {
         // Sequential access streams the pixels top to bottom, which is enough for a single
         // decode-then-encode pass.
+        using var source = Image.NewFromFile(sourcePath, access: Access.Sequential);
         // Autorot turns the pixels upright and drops the orientation tag, which "keep" may strip.
-        using var image = Image.NewFromFile(sourcePath, access: Access.Sequential).Autorot();
+        using var image = source.Autorot();
         var saveOptions = CreateVipsSaveOptions(extension, options, image.Width, image.Height);
         image.WriteToFile(outputPath, saveOptions);
     }
