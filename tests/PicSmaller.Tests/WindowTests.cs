@@ -58,6 +58,29 @@ public sealed class WindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task Compress_RunsOnTwoFilesAndOneIsSavedAsANewFile()
+    {
+        var (window, viewModel) = OpenWindow();
+        viewModel.JpegQuality = 40;
+        var first = MakeImage("photo.jpg", 320, 240);
+        var second = MakeImage("second.jpg", 200, 100);
+
+        // Adding runs the active function, Compress, on the new files; the run button does it again.
+        await viewModel.AddImageFilesAsync([first, second]);
+        await viewModel.ExecuteOperationCommand.ExecuteAsync(null);
+
+        Assert.All(viewModel.Files, file => Assert.True(file.CanSaveProcessedOutput));
+        Assert.All(viewModel.Files, file => Assert.True(file.ProcessedBytes < file.OriginalBytes));
+        var target = Path.Combine(_folder, "saved.jpg");
+        await viewModel.SaveFileAsAsync(viewModel.Files[0], target);
+        using var saved = new MagickImage(target);
+        Assert.Equal((320u, 240u), (saved.Width, saved.Height));
+        Assert.Equal(viewModel.Files[0].ProcessedBytes, new FileInfo(target).Length);
+        Assert.Equal(File.ReadAllBytes(first).Length, viewModel.Files[0].OriginalBytes);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void SettingsDialog_SavesTheChosenLanguage()
     {
         var (window, viewModel) = OpenWindow();
@@ -107,7 +130,8 @@ public sealed class WindowTests : IDisposable
     private string MakeImage(string name, int width, int height)
     {
         var path = Path.Combine(_folder, name);
-        using var image = new MagickImage(MagickColors.SteelBlue, (uint)width, (uint)height);
+        using var image = new MagickImage("plasma:", (uint)width, (uint)height);
+        image.Quality = 98;
         image.Write(path);
         return path;
     }
