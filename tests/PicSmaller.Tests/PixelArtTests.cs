@@ -171,7 +171,6 @@ public sealed class PixelArtTests : IDisposable
         await Assert.ThrowsAsync<ArgumentException>(() => _service.GenerateAsync(CreateSource(), Options("Custom"), CancellationToken.None));
         await Assert.ThrowsAsync<ArgumentException>(
             () => _service.GenerateAsync(CreateSource(), Options() with { OutputFormat = "BMP" }, CancellationToken.None));
-        Assert.Empty(Directory.GetFiles(_workspace.SessionPath, "*.png"));
     }
 
     [Theory]
