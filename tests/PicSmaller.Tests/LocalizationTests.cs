@@ -18,14 +18,12 @@ public sealed class LocalizationTests
     }
 
     [Fact]
-    public void T_FallsBackToEnglishThenKey_AndFormatFillsNamedPlaceholders()
+    public void T_FallsBackToTheKey_AndFormatFillsNamedPlaceholders()
     {
         var localization = new LocalizationService();
         localization.SetLanguage("ja");
 
-        // No ja.json ships, so the English file copied beside the assembly answers.
         Assert.Equal("ja", localization.CurrentLanguage);
-        Assert.Equal("PicSmaller", localization.T("app.title"));
         Assert.Equal("no.such.key", localization.T("no.such.key"));
 
         var text = localization.Format("pixelArt.palette.imported", ("count", 16), ("name", "Pico8"));

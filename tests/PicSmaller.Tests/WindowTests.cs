@@ -81,7 +81,7 @@ public sealed class WindowTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void SettingsDialog_SavesTheChosenLanguage()
+    public void SettingsDialog_SavesTheChosenLanguage_AndTheWindowTextsFollow()
     {
         var (window, viewModel) = OpenWindow();
         var settingsButton = window.GetVisualDescendants().OfType<Button>()
@@ -90,11 +90,15 @@ public sealed class WindowTests : IDisposable
 
         var dialog = Assert.IsType<SettingsDialog>(Assert.Single(window.OwnedWindows));
         var languages = dialog.FindControl<ComboBox>("LanguageComboBox")!;
-        languages.SelectedItem = languages.Items.OfType<SupportedLanguage>().Single(language => language.Code == "ja");
+        languages.SelectedItem = languages.Items.OfType<SupportedLanguage>().Single(language => language.Code == "es");
         dialog.FindControl<Button>("SaveButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
 
         Assert.Empty(window.OwnedWindows);
-        Assert.Equal("ja", new AppSettingsService(Path.Combine(_folder, "settings.json")).LoadOrCreate().Language);
+        Assert.Equal("es", new AppSettingsService(Path.Combine(_folder, "settings.json")).LoadOrCreate().Language);
+        var spanish = LocaleFilesTests.ReadLocale("es")["menu.compress"];
+        Assert.NotEqual(LocaleFilesTests.ReadLocale("en")["menu.compress"], spanish);
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == spanish);
         window.Close();
     }
 
