@@ -20,6 +20,7 @@ public sealed class PixelArtTests : IDisposable
     public void Dispose()
     {
         _workspace.CleanupSession();
+        TemporaryImageWorkspace.WaitForBackgroundCleanupAsync(_workspace.RootPath).GetAwaiter().GetResult();
         Directory.Delete(_folder, recursive: true);
     }
 
