@@ -22,8 +22,8 @@ namespace PicSmaller.Views {
                 button.Classes.Add("cardSelector");
                 button.Classes.Add("paletteOption");
                 button.BindClass("selected", new Binding("IsSelected"), null);
-                button.Bind(Button.CommandProperty, new Binding("DataContext.SelectPaletteCommand") { ElementName = "Root" });
-                button.Bind(Button.CommandParameterProperty, new Binding("Key"));
+                button.Bind(Button.CommandProperty, new Binding("DataContext.SetPixelArtPalettePresetCommand") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } });
+                button.Bind(Button.CommandParameterProperty, new Binding("Id"));
                 button.Margin = new Thickness(0.0, 0.0, 0.0, 6.0);
                 button.Tag = "#E8EEF6";
                 button.Bind(AutomationProperties.NameProperty, new Binding("Name"));
@@ -42,7 +42,7 @@ namespace PicSmaller.Views {
                 var swatches = new ItemsControl();
                 grid.Children.Add(swatches);
                 Grid.SetColumn(swatches, 1);
-                swatches.Bind(ItemsControl.ItemsSourceProperty, new Binding("Swatches"));
+                swatches.Bind(ItemsControl.ItemsSourceProperty, new Binding("Preview"));
                 swatches.VerticalAlignment = VerticalAlignment.Center;
                 swatches.ItemsPanel = new FuncTemplate<Panel?>(BuildHorizontalItemsPanel);
                 swatches.ItemTemplate = new FuncDataTemplate<PixelArtSwatch>((swatch, _) => BuildSwatchMini());
@@ -59,7 +59,7 @@ namespace PicSmaller.Views {
             {
                 var border = new Border();
                 border.Classes.Add("paletteSwatchMini");
-                border.Bind(Border.BackgroundProperty, new Binding("Background"));
+                border.Bind(Border.BackgroundProperty, new Binding("Fill"));
                 return border;
             }
 
@@ -72,8 +72,8 @@ namespace PicSmaller.Views {
             {
                 var border = new Border();
                 border.Classes.Add("paletteSwatch");
-                border.Bind(Border.BackgroundProperty, new Binding("Background"));
-                border.Bind(ToolTip.TipProperty, new Binding("Tip"));
+                border.Bind(Border.BackgroundProperty, new Binding("Fill"));
+                border.Bind(ToolTip.TipProperty, new Binding("Hex"));
                 return border;
             }
         }

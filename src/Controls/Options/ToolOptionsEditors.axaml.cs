@@ -42,14 +42,6 @@ public partial class PngquantOptionsEditor : UserControl
     }
 }
 
-public partial class FfmpegPngOptionsEditor : UserControl
-{
-    public FfmpegPngOptionsEditor()
-    {
-        InitializeComponent();
-    }
-}
-
 public partial class OxipngOptionsEditor : UserControl
 {
     public OxipngOptionsEditor()
