@@ -101,6 +101,13 @@ public sealed class ImageWatermarkService(TemporaryImageWorkspace temporaryImage
             // Orientation is applied before measuring, so the reported size and the stamp
             // placement follow the displayed image rather than the stored pixels.
             frame.AutoOrient();
+            // A grey source is widened to colour at 8 bits or more, so a coloured mark is not
+            // written back into the source's grey levels.
+            if (frame.ColorSpace == ColorSpace.Gray)
+            {
+                frame.ColorSpace = ColorSpace.sRGB;
+                frame.Depth = Math.Max(frame.Depth, 8u);
+            }
         }
 
         // The first frame sets the watermark size for all frames; checked throws if a dimension
