@@ -551,6 +551,14 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             return;
         }
 
+        // Files added while a licensed function is still chosen, for example one restored from
+        // the saved settings after the licence lapsed, pass the same gate as the run button.
+        if (!await EnsureEntitlementAsync(LicensePolicy.GetOperationEntitlement(ActiveFunction)))
+        {
+            RestoreCanceledFiles(filesToProcess);
+            return;
+        }
+
         if (IsCompressActive && filesToProcess.Any(file => file.IsPdf)
             && !await EnsureEntitlementAsync(LicenseEntitlement.PdfCompression))
         {

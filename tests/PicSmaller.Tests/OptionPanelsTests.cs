@@ -158,9 +158,13 @@ public sealed class OptionPanelsTests : IDisposable
         vm.ActiveFunction = function;
         await vm.ExecuteOperationCommand.ExecuteAsync(null);
 
+        // Files added while the function stays chosen meet the same gate.
+        await vm.AddImageFilesAsync([Image("c.png", 32, 32)]);
+
         var entitlement = Enum.Parse<LicenseEntitlement>(function);
-        Assert.Equal([entitlement, entitlement], prompts);
-        Assert.Equal(outputs, vm.Files.Select(file => file.ProcessedLocalPath));
+        Assert.Equal([entitlement, entitlement, entitlement], prompts);
+        Assert.Equal(outputs, vm.Files.Take(2).Select(file => file.ProcessedLocalPath));
+        Assert.False(vm.Files[2].HasProcessedOutput);
     }
 
     private async Task<MainWindowViewModel> StartAsync(string function, params string[] paths)
