@@ -24,8 +24,9 @@ public sealed class ImageThumbnailService
     public async Task<string> GenerateAsync(string sourcePath, CancellationToken cancellationToken)
     {
         // A shared gate limits how many thumbnails are built at once across all instances; with 8
-        // processors that is 4, with 1 or 2 it is 1.
-        await GenerationGate.WaitAsync(cancellationToken);
+        // processors that is 4, with 1 or 2 it is 1. No step waits for the caller's thread, so
+        // the gate is released even while that thread is busy.
+        await GenerationGate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             var extension = Path.GetExtension(sourcePath).ToLowerInvariant();
@@ -42,13 +43,13 @@ public sealed class ImageThumbnailService
                         cancellationToken)).OutputPath;
             }
 
-            var loaded = await _previewImageLoader.LoadBufferAsync(sourcePath, ThumbnailPixelSize, cancellationToken);
+            var loaded = await _previewImageLoader.LoadBufferAsync(sourcePath, ThumbnailPixelSize, cancellationToken).ConfigureAwait(false);
             var outputPath = _temporaryImageWorkspace.CreateTempImagePath(sourcePath, ".png");
             // A failed or cancelled write must not leave a half-written PNG behind in the
             // workspace.
             try
             {
-                await File.WriteAllBytesAsync(outputPath, loaded.PngBytes, cancellationToken);
+                await File.WriteAllBytesAsync(outputPath, loaded.PngBytes, cancellationToken).ConfigureAwait(false);
                 return outputPath;
             }
             catch

@@ -22,7 +22,8 @@ public sealed class WindowTests : IDisposable
     [AvaloniaFact]
     public void Start_BuildsTheMainWindowWithItsViewModel()
     {
-        var lifetime = new ClassicDesktopStyleApplicationLifetime();
+        // The lifetime watches every window; closing them must not shut the test session down.
+        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
 
         var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
