@@ -96,10 +96,9 @@ public partial class ModelDownloadDialog : Window
 
         try
         {
-            // Progress<T> already posts to the context captured at construction; the extra
-            // UI-thread post keeps updates on the UI thread regardless, and the flag check drops
-            // reports that arrive after success or close.
-            var progress = new Progress<ModelDownloadProgress>(value => Dispatcher.UIThread.Post(() =>
+            // Progress<T> already posts to the UI thread captured at construction, so the callback
+            // runs there directly, and the flag check drops reports that arrive after success or close.
+            var progress = new Progress<ModelDownloadProgress>(value =>
             {
                 if (_downloadCompleted || _isClosed)
                 {
@@ -108,7 +107,7 @@ public partial class ModelDownloadDialog : Window
 
                 _lastProgress = value;
                 _viewModel.ShowDownloadProgress(value);
-            }));
+            });
             _viewModel.ShowDownloadProgress(
                 _lastProgress ?? new ModelDownloadProgress(string.Empty, 0, 1, 0, 1, 1));
 

@@ -112,16 +112,16 @@ public partial class SoftwareUpdateDialog : Window
         // starts at 0 with no second value.
         _viewModel.ShowDownloading(_lastProgress ?? new SoftwareUpdateProgress(0, null));
 
-        // Progress updates are marshalled to the UI thread and always recorded in _lastProgress,
-        // even after close, but only pushed to the view model while the dialog is open.
-        var progress = new Progress<SoftwareUpdateProgress>(value => Dispatcher.UIThread.Post(() =>
+        // Progress<T> posts each update to the UI thread captured here; updates are always recorded
+        // in _lastProgress, even after close, but only pushed to the view model while the dialog is open.
+        var progress = new Progress<SoftwareUpdateProgress>(value =>
         {
             _lastProgress = value;
             if (!_isClosed)
             {
                 _viewModel.ShowDownloading(value);
             }
-        }));
+        });
         try
         {
             var installerPath = await _updateService.DownloadAsync(_update, progress, cancellation.Token);

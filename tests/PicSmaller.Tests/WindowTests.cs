@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -8,6 +9,7 @@ using Avalonia.VisualTree;
 using ImageMagick;
 using PicSmaller.Models;
 using PicSmaller.Services;
+using PicSmaller.Stubs;
 using PicSmaller.ViewModels;
 using PicSmaller.Views;
 
@@ -100,6 +102,42 @@ public sealed class WindowTests : IDisposable
         var spanish = LocaleFilesTests.ReadLocale("es")["menu.compress"];
         Assert.NotEqual(LocaleFilesTests.ReadLocale("en")["menu.compress"], spanish);
         Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == spanish);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task UpdateDialog_DownloadsTheUpdateAndOffersInstallNow()
+    {
+        var (window, viewModel) = OpenWindow();
+        using var updateKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var server = new StubUpdateServer(updateKey, SoftwareUpdateService.PlatformKey)
+        {
+            Version = "9.1.0",
+            Installer = RandomNumberGenerator.GetBytes(8 * 1024 * 1024)
+        };
+        var service = new SoftwareUpdateService(
+            server.BaseAddress,
+            new Dictionary<string, string> { ["update-test"] = updateKey.ExportSubjectPublicKeyInfoPem() },
+            downloadDirectory: Path.Combine(_folder, "updates"));
+        var update = await service.CheckForUpdateAsync(TestContext.Current.CancellationToken);
+        Assert.NotNull(update);
+
+        // The dialog opens as the window's update check opens it, and Update now starts the download.
+        var dialog = new SoftwareUpdateDialog(
+            service,
+            update,
+            viewModel.CreateSoftwareUpdateDialogText(),
+            service.GetDownloadedInstallerPath(update),
+            service.GetSavedProgress(update));
+        dialog.Show(window);
+        var dialogViewModel = Assert.IsType<SoftwareUpdateDialogViewModel>(dialog.DataContext);
+        dialog.FindControl<Button>("PrimaryButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        // No progress report that arrives late may put the dialog back into its downloading state.
+        await WaitUntilAsync(() => dialogViewModel.IsInstallReady && dialogViewModel.IsPrimaryButtonEnabled);
+        Assert.Equal(viewModel.CreateSoftwareUpdateDialogText().InstallNow, dialogViewModel.PrimaryButtonText);
+        Assert.NotNull(service.GetDownloadedInstallerPath(update));
+        dialog.Close();
         window.Close();
     }
 
