@@ -30,7 +30,12 @@ public partial class App : Application
                 viewModel.FlushOperationSettings();
                 viewModel.CleanupThumbnails();
             };
-            desktop.Exit += (_, _) => workspace.CleanupSession();
+            // The process ends when Exit returns, so it waits for the session's background delete.
+            desktop.Exit += (_, _) =>
+            {
+                workspace.CleanupSession();
+                TemporaryImageWorkspace.WaitForBackgroundCleanupAsync(workspace.RootPath).GetAwaiter().GetResult();
+            };
             desktop.MainWindow = mainWindow;
         }
 

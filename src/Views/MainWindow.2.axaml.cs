@@ -206,11 +206,13 @@ namespace PicSmaller.Views
 
         internal Task<TResult> ShowAppDialogAsync<TResult>(Window dialog)
         {
+            dialog.FlowDirection = FlowDirection;
             return ShowWithModalOverlayAsync(() => dialog.ShowDialog<TResult>(this));
         }
 
         private Task ShowAppDialogAsync(Window dialog)
         {
+            dialog.FlowDirection = FlowDirection;
             return ShowWithModalOverlayAsync(() => dialog.ShowDialog(this));
         }
 

@@ -174,6 +174,11 @@ namespace PicSmaller.Views
             previewButton.Bind(InputElement.IsEnabledProperty, new Binding("CanPreviewProcessedOutput"));
             actions.Children.Add(previewButton);
 
+            var locateButton = CreateRowActionButton("locateActionButton", MaterialIconKind.FolderOpen, "LocateFileText");
+            locateButton.Bind(Button.CommandProperty, RootBinding("LocateFileCommand"));
+            locateButton.Bind(Button.CommandParameterProperty, new Binding());
+            actions.Children.Add(locateButton);
+
             var saveAsButton = CreateRowActionButton("saveActionButton", MaterialIconKind.ContentSaveEdit, "SaveAsText");
             saveAsButton.Click += SaveFileAsButton_Click;
             saveAsButton.Bind(Control.TagProperty, new Binding());

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Automation;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -38,6 +39,7 @@ public partial class MainWindow : Window
         FileList.ItemsPanel = CreateVerticalItemsPanel();
         FileList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ImageFileItem>((item, scope) => BuildFileRow(item, scope));
         PixelArtPalettePresetList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<PixelArtPalettePresetOption>((_, _) => PaletteOptionTemplates.BuildPaletteOptionButton());
+        PixelArtPaletteSwatchList.ItemsPanel = new FuncTemplate<Panel?>(PaletteOptionTemplates.BuildWrapPanel);
         PixelArtPaletteSwatchList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<PixelArtSwatch>((_, _) => PaletteOptionTemplates.BuildSwatch());
         MacWindowControls.IsVisible = OperatingSystem.IsMacOS();
         WindowsWindowControls.IsVisible = OperatingSystem.IsWindows();
@@ -212,11 +214,23 @@ public partial class MainWindow : Window
             viewModel.ShowActivationPromptAsync = entitlement =>
                 ShowActivationPromptAsync(viewModel, entitlement);
             viewModel.PropertyChanged += OnViewModelPropertyChanged;
+            ApplyFlowDirection(viewModel);
         }
 
         // Runs even when the new DataContext is not a MainWindowViewModel, so the icons and corner
         // radius still follow the window state.
         UpdateWindowChromeState();
+    }
+
+    /// <summary>
+    /// The window flows right to left for a right-to-left language; the dialogs it opens take its
+    /// direction.
+    /// </summary>
+    private void ApplyFlowDirection(MainWindowViewModel viewModel)
+    {
+        FlowDirection = viewModel.LanguageOptions.Any(language => language.Code == viewModel.CurrentLanguage && language.IsRightToLeft)
+            ? FlowDirection.RightToLeft
+            : FlowDirection.LeftToRight;
     }
 
     private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
@@ -274,6 +288,7 @@ public partial class MainWindow : Window
                 viewModel.ActivateLicenseAsync));
 
         await ShowAppDialogAsync<bool>(dialog);
+        ApplyFlowDirection(viewModel);
     }
 
     private async void AboutButton_Click(object? sender, RoutedEventArgs e)

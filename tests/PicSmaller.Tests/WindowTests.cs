@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ImageMagick;
@@ -84,24 +85,32 @@ public sealed class WindowTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void SettingsDialog_SavesTheChosenLanguage_AndTheWindowTextsFollow()
+    public void SettingsDialog_SavesTheChosenLanguage_AndTheWindowTextsAndDirectionFollow()
     {
         var (window, viewModel) = OpenWindow();
         var settingsButton = window.GetVisualDescendants().OfType<Button>()
             .Single(button => Equals(ToolTip.GetTip(button), viewModel.SettingsText));
-        settingsButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        SettingsDialog ChooseLanguage(string code)
+        {
+            settingsButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var dialog = Assert.IsType<SettingsDialog>(Assert.Single(window.OwnedWindows));
+            var languages = dialog.FindControl<ComboBox>("LanguageComboBox")!;
+            languages.SelectedItem = languages.Items.OfType<SupportedLanguage>().Single(language => language.Code == code);
+            dialog.FindControl<Button>("SaveButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+            return dialog;
+        }
 
-        var dialog = Assert.IsType<SettingsDialog>(Assert.Single(window.OwnedWindows));
-        var languages = dialog.FindControl<ComboBox>("LanguageComboBox")!;
-        languages.SelectedItem = languages.Items.OfType<SupportedLanguage>().Single(language => language.Code == "es");
-        dialog.FindControl<Button>("SaveButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-
+        ChooseLanguage("fa");
         Assert.Empty(window.OwnedWindows);
-        Assert.Equal("es", new AppSettingsService(Path.Combine(_folder, "settings.json")).LoadOrCreate().Language);
-        var spanish = LocaleFilesTests.ReadLocale("es")["menu.compress"];
-        Assert.NotEqual(LocaleFilesTests.ReadLocale("en")["menu.compress"], spanish);
-        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == spanish);
+        Assert.Equal("fa", new AppSettingsService(Path.Combine(_folder, "settings.json")).LoadOrCreate().Language);
+        var persian = LocaleFilesTests.ReadLocale("fa")["menu.compress"];
+        Assert.NotEqual(LocaleFilesTests.ReadLocale("en")["menu.compress"], persian);
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == persian);
+        // Persian flows right to left, in the window and in the dialogs it opens.
+        Assert.Equal(FlowDirection.RightToLeft, window.FlowDirection);
+        Assert.Equal(FlowDirection.RightToLeft, ChooseLanguage("en").FlowDirection);
+        Assert.Equal(FlowDirection.LeftToRight, window.FlowDirection);
         window.Close();
     }
 
