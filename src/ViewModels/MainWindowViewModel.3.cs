@@ -484,6 +484,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         OnPropertyChanged(nameof(OptionsPanelWidth));
         OnPropertyChanged(nameof(HasVisibleOptionsPanel));
         OnPropertyChanged(nameof(FileCountText));
+        OnPropertyChanged(nameof(ResizeOutputSizeText));
+        OnPropertyChanged(nameof(CropOutputSizeText));
         OnCompressionOptionVisibilityChanged();
         OnConvertFormatWarningChanged();
         OnBackgroundRemovalWarningChanged();
@@ -519,6 +521,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             }
             OnStatusSummaryChanged();
             OnProcessingStateChanged();
+            OnPropertyChanged(nameof(ResizeOutputSizeText));
+            OnPropertyChanged(nameof(CropOutputSizeText));
             OnConvertFormatWarningChanged();
             OnBackgroundRemovalWarningChanged();
             OnUpscalingWarningChanged();

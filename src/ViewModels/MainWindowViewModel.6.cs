@@ -106,7 +106,7 @@ partial class MainWindowViewModel
 
         // Upscaling is checked with no quality mode, so any installed upscaling model is enough.
         // The other features must have the files for their current quality mode.
-        return feature is default(ModelFeature) or ModelFeature.Upscaling
+        return feature is ModelFeature.Upscaling
             ? _modelAssetService.AreAvailable(feature, null) || (ShowModelDownloadPromptAsync != null && await ShowModelDownloadPromptAsync(feature, null) && _modelAssetService.AreAvailable(feature, null))
             : _modelAssetService.AreAvailable(feature, qualityMode) || await EnsureModelsReadyForFeatureAsync(feature);
     }

@@ -121,9 +121,11 @@ partial class MainWindowViewModel
             // The palette is read before any state changes, so a failed read leaves the current
             // palette and mode untouched.
             var colors = PixelArtPalettes.Read(path);
-            PixelArtImportedPaletteColors = colors;
+            // The colour list's setter rebuilds the summary from the name and the mode, so both are
+            // set first.
             PixelArtPaletteName = Path.GetFileNameWithoutExtension(path);
             PixelArtPaletteMode = "Custom";
+            PixelArtImportedPaletteColors = colors;
             // Swatches are refreshed after the mode is set to Custom, because the refresh picks
             // its colors by mode.
             RefreshPixelArtPaletteSwatches();
