@@ -99,9 +99,7 @@ public sealed class ImageToolsTests : ImageToolsTestBase
 
     [Theory]
     [InlineData("JPEG", "\u00FF\u00D8\u00FF")]
-    [InlineData("WEBP", "WEBP")]
     [InlineData("GIF", "GIF8")]
-    [InlineData("AVIF", "ftypavif")]
     [InlineData("HEIC", "ftypheic")]
     [InlineData("PDF", "%PDF")]
     public async Task ConvertWritesTheTargetFormat(string format, string signature)

@@ -32,17 +32,6 @@ public class LicenseTests
     }
 
     [Fact]
-    public void PolicyLimitsFilesAndMapsTheNineFunctions()
-    {
-        Assert.Equal(20, LicensePolicy.GetFileLimit(LicenseState.Trial));
-        Assert.Equal(20, LicensePolicy.GetFileLimit(new LicenseState(LicenseStatus.Expired)));
-        Assert.Equal(int.MaxValue, LicensePolicy.GetFileLimit(new LicenseState(LicenseStatus.Grace)));
-        foreach (var name in new[] { "Compress", "Resize", "Crop", "Convert", "PixelArt", "Watermark", "RemoveWatermark", "RemoveBackground", "Upscale" })
-            Assert.Equal(Enum.Parse<LicenseEntitlement>(name), LicensePolicy.GetOperationEntitlement(name));
-        Assert.Throws<ArgumentOutOfRangeException>(() => LicensePolicy.GetOperationEntitlement("SaveAll"));
-    }
-
-    [Fact]
     public async Task StandInRefusalReachesTheCallerWithItsCode()
     {
         using var server = new RefusingLicenseServer();

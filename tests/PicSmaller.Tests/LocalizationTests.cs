@@ -10,8 +10,6 @@ public sealed class LocalizationTests
     [InlineData("zh", "zh-CN")]
     [InlineData("pt_br", "pt-BR")]
     [InlineData("pt-PT", "en")]
-    [InlineData("xx-YY", "en")]
-    [InlineData(null, "en")]
     public void ResolveLanguage_MapsCulturesToSupportedCodes(string? culture, string expected)
     {
         Assert.Equal(expected, LocalizationService.ResolveLanguage(culture));

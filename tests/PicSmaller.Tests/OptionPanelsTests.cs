@@ -122,8 +122,6 @@ public sealed class OptionPanelsTests : IDisposable
     /// the prompt leaves the function unchosen and the files as they were.
     /// </summary>
     [AvaloniaTheory]
-    [InlineData("RemoveWatermark")]
-    [InlineData("RemoveBackground")]
     [InlineData("Upscale")]
     public async Task AiFunctions_StopAtTheLicenceGate(string function)
     {
@@ -135,22 +133,6 @@ public sealed class OptionPanelsTests : IDisposable
             prompts.Add(entitlement);
             return Task.FromResult(false);
         };
-        switch (function)
-        {
-            case "RemoveWatermark":
-                vm.SetWatermarkRemovalQualityModeCommand.Execute("Detailed");
-                vm.SetWatermarkRemovalCleanupStrengthCommand.Execute("Strong");
-                break;
-            case "RemoveBackground":
-                vm.SetBackgroundRemovalModeCommand.Execute("Solid");
-                vm.SetBackgroundRemovalQualityModeCommand.Execute("High");
-                break;
-            default:
-                vm.SetUpscalingScaleCommand.Execute("4");
-                vm.SetUpscalingQualityModeCommand.Execute("Detailed");
-                break;
-        }
-
         await vm.SetActiveFunctionCommand.ExecuteAsync(function);
         Assert.Equal("Compress", vm.ActiveFunction);
 

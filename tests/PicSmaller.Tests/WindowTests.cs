@@ -84,6 +84,84 @@ public sealed class WindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task Preview_ShowsTheOriginalsAndTheProcessedFilesDimensionsAndSizes()
+    {
+        var (window, viewModel) = OpenWindow();
+        await viewModel.AddImageFilesAsync([MakeImage("photo.jpg", 320, 240)]);
+        var file = viewModel.Files[0];
+        await WaitUntilAsync(() => file.CanPreviewProcessedOutput);
+
+        window.GetVisualDescendants().OfType<Button>().Single(button => button.Classes.Contains("previewActionButton"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        var preview = Assert.IsType<ImagePreviewWindow>(Assert.Single(window.OwnedWindows));
+        var original = preview.FindControl<TextBlock>("SharedOriginalMetaText")!;
+        var processed = preview.FindControl<TextBlock>("SharedProcessedMetaText")!;
+        await WaitUntilAsync(() => !string.IsNullOrEmpty(processed.Text));
+        Assert.NotEqual(file.OriginalSize, file.ProcessedSize);
+        Assert.Equal($"Original  ·  320 × 240  ·  {file.OriginalSize}", original.Text);
+        Assert.Equal($"Processed  ·  320 × 240  ·  {file.ProcessedSize}", processed.Text);
+        preview.Close();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task LicenceButton_OpensActivation_WhichThisBuildRefuses()
+    {
+        var (window, viewModel) = OpenWindow();
+        window.GetVisualDescendants().OfType<Button>()
+            .Single(button => Equals(ToolTip.GetTip(button), viewModel.LicenseStatusToolTipText))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        var dialog = Assert.IsType<ActivationDialog>(Assert.Single(window.OwnedWindows));
+        var unavailable = LocaleFilesTests.ReadLocale("en")["dialog.activation.error.configurationUnavailable"];
+        Assert.Contains(dialog.GetVisualDescendants().OfType<TextBlock>(), text => text.Text == unavailable);
+        // The button is disabled in this build; a press that reaches it all the same meets the
+        // licence service's refusal.
+        dialog.FindControl<TextBox>("LicenseCodeInput")!.Text = "ABCDE-12345-FGHIJ";
+        dialog.FindControl<Button>("PrimaryButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await WaitUntilAsync(() => !Assert.IsType<ActivationDialogViewModel>(dialog.DataContext).IsBusy);
+
+        Assert.Equal(LicenseState.Trial, viewModel.LicenseState);
+        Assert.False(viewModel.AllowsEntitlement(LicenseEntitlement.SaveAll));
+        dialog.Close();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task SaveAllAndOverwriteAll_AskForActivation_AndWriteNothing()
+    {
+        var (window, viewModel) = OpenWindow();
+        var original = MakeImage("photo.jpg", 320, 240);
+        var bytes = File.ReadAllBytes(original);
+        await viewModel.AddImageFilesAsync([original]);
+        await WaitUntilAsync(() => viewModel.CanSaveProcessedFiles);
+        var entries = Directory.GetFileSystemEntries(_folder);
+
+        // Each button opens the activation dialog for its right; closing it cancels the save.
+        foreach (var (text, entitlement) in new[]
+                 {
+                     (viewModel.SaveAllAsText, LicenseEntitlement.SaveAll),
+                     (viewModel.BatchOverwriteSaveText, LicenseEntitlement.OverwriteOriginals)
+                 })
+        {
+            window.GetVisualDescendants().OfType<Button>()
+                .Single(button => button.GetVisualDescendants().OfType<TextBlock>().Any(block => block.Text == text))
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var dialog = Assert.IsType<ActivationDialog>(Assert.Single(window.OwnedWindows));
+            var message = Assert.IsType<ActivationDialogViewModel>(dialog.DataContext).Text.Message;
+            Assert.Equal(viewModel.GetLicenseRestrictedMessage(entitlement), message);
+            dialog.Close();
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        Assert.Empty(window.OwnedWindows);
+        Assert.Equal(entries, Directory.GetFileSystemEntries(_folder));
+        Assert.Equal(bytes, File.ReadAllBytes(original));
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void SettingsDialog_SavesTheChosenLanguage_AndTheWindowTextsFollow()
     {
         var (window, viewModel) = OpenWindow();
