@@ -196,7 +196,7 @@ partial class MainWindowViewModel
         {
             OutputScale = PixelArtOutputScale,
             Sampling = PixelArtSampling,
-            OutlineScope = PixelArtOutlineScope,
+            OutlineScope = "Both",
             PaletteMode = paletteMode,
             PalettePreset = PixelArtPalettePreset,
             PaletteColors = paletteMode == "Custom" ? PixelArtImportedPaletteColors : null,

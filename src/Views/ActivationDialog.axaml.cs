@@ -77,9 +77,9 @@ public partial class ActivationDialog : Window
             return;
         }
 
-        // Enter is ignored while busy or while the button is disabled (no online activation), so
-        // a key press can neither restart an activation in progress nor bypass the button.
-        if (e.Key == Key.Enter && _viewModel is { IsBusy: false, IsPrimaryButtonEnabled: true })
+        // Enter is ignored while busy, so repeated key presses cannot restart an activation in
+        // progress.
+        if (e.Key == Key.Enter && _viewModel?.IsBusy != true)
         {
             PrimaryButton_Click(PrimaryButton, new RoutedEventArgs());
             e.Handled = true;

@@ -7,10 +7,12 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
+using PicSmaller.Services;
 using PicSmaller.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
 
 namespace PicSmaller.Views
@@ -225,7 +227,7 @@ namespace PicSmaller.Views
             try
             {
                 if (DataContext is not MainWindowViewModel viewModel
-                    || Services.SoftwareUpdateService.CreateDefault() is not { } updateService
+                    || SoftwareUpdateService.CreateDefault() is not { } updateService
                     || await updateService.CheckForUpdateAsync(CancellationToken.None) is not { } update)
                 {
                     return;
@@ -239,7 +241,7 @@ namespace PicSmaller.Views
                     updateService.GetSavedProgress(update)));
             }
             catch (Exception exception) when (exception is HttpRequestException or OperationCanceledException
-                or System.Text.Json.JsonException or InvalidOperationException)
+                or JsonException or InvalidOperationException)
             {
             }
         }

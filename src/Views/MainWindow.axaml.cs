@@ -37,10 +37,10 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         FileList.ItemsPanel = CreateVerticalItemsPanel();
-        FileList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ImageFileItem>((item, scope) => BuildFileRow(item, scope));
-        PixelArtPalettePresetList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<PixelArtPalettePresetOption>((_, _) => PaletteOptionTemplates.BuildPaletteOptionButton());
+        FileList.ItemTemplate = new FuncDataTemplate<ImageFileItem>((item, scope) => BuildFileRow(item, scope));
+        PixelArtPalettePresetList.ItemTemplate = new FuncDataTemplate<PixelArtPalettePresetOption>((_, _) => PaletteOptionTemplates.BuildPaletteOptionButton());
         PixelArtPaletteSwatchList.ItemsPanel = new FuncTemplate<Panel?>(PaletteOptionTemplates.BuildWrapPanel);
-        PixelArtPaletteSwatchList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<PixelArtSwatch>((_, _) => PaletteOptionTemplates.BuildSwatch());
+        PixelArtPaletteSwatchList.ItemTemplate = new FuncDataTemplate<PixelArtSwatch>((_, _) => PaletteOptionTemplates.BuildSwatch());
         MacWindowControls.IsVisible = OperatingSystem.IsMacOS();
         WindowsWindowControls.IsVisible = OperatingSystem.IsWindows();
         PropertyChanged += (_, args) =>
