@@ -9,7 +9,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Threading;
 using PicSmaller.Models;
 using PicSmaller.Services;
 using PicSmaller.ViewModels;
