@@ -197,7 +197,7 @@ public sealed class ImageBackgroundRemovalService : IDisposable
 
     private static InferenceSession CreateSession(string modelPath)
     {
-        var options = new SessionOptions
+        using var options = new SessionOptions
         {
             GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL,
             ExecutionMode = ExecutionMode.ORT_SEQUENTIAL,

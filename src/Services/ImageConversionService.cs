@@ -511,9 +511,9 @@ public sealed class ImageConversionService
                 // Bit depths other than 8 or 16 are reduced to 8 before writing TIFF.
                 if (depth != 8 && depth != 16)
                     image.Depth = 8;
-                // This match is case-sensitive, unlike the JPEG check below, so an unrecognised
-                // value falls back to Zip.
-                image.Settings.Compression = options.TiffCompression switch
+                // The match ignores case, as the JPEG check below does; an unrecognised value falls
+                // back to Zip.
+                image.Settings.Compression = options.TiffCompression.ToLowerInvariant() switch
                 {
                     "lzw" => CompressionMethod.LZW,
                     "jpeg" => CompressionMethod.JPEG,

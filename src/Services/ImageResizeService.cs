@@ -247,7 +247,9 @@ public sealed class ImageResizeService
         centreY = 0;
         try
         {
-            using var image = Image.NewFromFile(sourcePath, access: Enums.Access.Sequential);
+            using var loaded = Image.NewFromFile(sourcePath, access: Enums.Access.Sequential);
+            // The crop box is placed on the upright image, so the subject is found on it too.
+            using var image = loaded.Autorot();
             // A crop as large as the source on both axes leaves nothing to choose, so detection is
             // skipped.
             if (cropWidth >= image.Width && cropHeight >= image.Height)
@@ -958,6 +960,7 @@ public sealed class ImageResizeService
     {
         var requestedWidth = ClampDimension(width);
         var requestedHeight = ClampDimension(height);
+        ValidateCalculatedDimensions(requestedWidth, requestedHeight);
         var scale = Math.Min((double)requestedWidth / originalWidth, (double)requestedHeight / originalHeight);
         // Clamping to the request stops rounding from pushing a side past the pad box, which would
         // give Embed a negative offset.
@@ -1065,6 +1068,7 @@ public sealed class ImageResizeService
         // then cropped to 400x400.
         var resizedWidth = Math.Max(requestedWidth, (int)Math.Ceiling(originalWidth * scale));
         var resizedHeight = Math.Max(requestedHeight, (int)Math.Ceiling(originalHeight * scale));
+        ValidateCalculatedDimensions(resizedWidth, resizedHeight);
         return ResizeTarget.ResizeAndFinalCrop(
             originalWidth,
             originalHeight,

@@ -292,7 +292,7 @@ public sealed class ImageUpscalingService : IDisposable
 
     private static InferenceSession CreateSession(string modelPath, bool detailed)
     {
-        var sessionOptions = new SessionOptions
+        using var sessionOptions = new SessionOptions
         {
             GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL,
             ExecutionMode = detailed ? ExecutionMode.ORT_SEQUENTIAL : ExecutionMode.ORT_PARALLEL,

@@ -820,7 +820,7 @@ public sealed class ImageWatermarkRemovalService : IDisposable
         if (!File.Exists(modelPath))
             throw new ModelAssetsMissingException(feature);
 
-        var options = new SessionOptions
+        using var options = new SessionOptions
         {
             GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL,
             ExecutionMode = ExecutionMode.ORT_SEQUENTIAL,

@@ -11,11 +11,18 @@ internal static class MagickImageLoader
 
     public static MagickImageCollection LoadCollection(string path)
     {
-        // The caller owns and must dispose the collection, even if Read throws after it is
-        // created.
+        // The caller owns and must dispose the collection; a failed Read disposes it here.
         var collection = new MagickImageCollection();
-        collection.Read(path, CreateReadSettings());
-        return collection;
+        try
+        {
+            collection.Read(path, CreateReadSettings());
+            return collection;
+        }
+        catch
+        {
+            collection.Dispose();
+            throw;
+        }
     }
 
     /// <summary>

@@ -209,12 +209,13 @@ public sealed partial class TemporaryImageWorkspace
         Directory.CreateDirectory(sessionPath);
 
         var markerPath = Path.Combine(sessionPath, SessionMarkerFileName);
+        FileStream? markerStream = null;
         try
         {
             // The marker stream stays open in _ownedSessionLocks for the whole session.
             // FileShare.Read | FileShare.Delete lets HasValidSessionMarker read the marker from
             // elsewhere while still refusing other writers.
-            var markerStream = new FileStream(
+            markerStream = new FileStream(
                 markerPath,
                 FileMode.CreateNew,
                 FileAccess.ReadWrite,
@@ -240,8 +241,9 @@ public sealed partial class TemporaryImageWorkspace
         }
         catch
         {
-            // Removes the half-built session folder before rethrowing, so a failed claim leaves no
-            // unmarked session-* folder behind.
+            // Closes the marker and removes the half-built session folder before rethrowing, so a
+            // failed claim leaves no open handle or unmarked session-* folder behind.
+            markerStream?.Dispose();
             DeleteDirectoryBestEffort(sessionPath);
             throw;
         }

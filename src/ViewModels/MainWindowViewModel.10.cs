@@ -785,11 +785,13 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             var knownSettings = _appSettings;
             var operationSettings = CaptureOperationSettings();
             // The result is assigned after the await, on the context the method resumed on. A save
-            // cancelled before Task.Run starts throws OperationCanceledException and leaves
-            // _appSettings unchanged.
-            _appSettings = await Task.Run(
+            // cancelled before Task.Run starts, or while it runs, throws OperationCanceledException
+            // and leaves _appSettings as the newer apply or flush set it.
+            var savedSettings = await Task.Run(
                 () => _appSettingsService.SaveOperationSettings(knownSettings, operationSettings),
                 saveCancellation.Token);
+            saveCancellation.Token.ThrowIfCancellationRequested();
+            _appSettings = savedSettings;
         }
         catch (OperationCanceledException)
         {

@@ -196,7 +196,7 @@ partial class MainWindowViewModel
         {
             OutputScale = PixelArtOutputScale,
             Sampling = PixelArtSampling,
-            OutlineScope = "Both",
+            OutlineScope = PixelArtOutlineScope,
             PaletteMode = paletteMode,
             PalettePreset = PixelArtPalettePreset,
             PaletteColors = paletteMode == "Custom" ? PixelArtImportedPaletteColors : null,

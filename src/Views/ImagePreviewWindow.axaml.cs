@@ -350,6 +350,8 @@ public partial class ImagePreviewWindow : Window
 
             // The full-resolution data replaces the fast preview. Metadata and zoom are then
             // recomputed from the new pixel dimensions.
+            var fastOriginal = _originalData;
+            var fastProcessed = _processedData;
             _originalData = originalData;
             _processedData = processedData;
             originalData = null;
@@ -361,6 +363,10 @@ public partial class ImagePreviewWindow : Window
             StartOriginalAnimation();
             StartProcessedAnimation();
             ApplySharedZoom();
+
+            // The fast preview is disposed after the controls switch to the new bitmaps.
+            fastOriginal?.Dispose();
+            fastProcessed?.Dispose();
         }
         catch (OperationCanceledException)
         {

@@ -120,10 +120,10 @@ public partial class ImagePreviewWindow : Window
     {
         PreviewImageData? original = null;
         PreviewImageData? processed = null;
+        var originalTask = LoadPreviewAsync(_originalPath, DecodePixelBudget, cancellationToken);
+        var processedTask = LoadPreviewAsync(_processedPath, DecodePixelBudget, cancellationToken);
         try
         {
-            var originalTask = LoadPreviewAsync(_originalPath, DecodePixelBudget, cancellationToken);
-            var processedTask = LoadPreviewAsync(_processedPath, DecodePixelBudget, cancellationToken);
             await Task.WhenAll(originalTask, processedTask);
             original = await originalTask;
             processed = await processedTask;
@@ -158,6 +158,21 @@ public partial class ImagePreviewWindow : Window
         {
             original?.Dispose();
             processed?.Dispose();
+            // WhenAll throws before either result is taken, so a load that succeeded while the
+            // other failed or was cancelled is disposed from its task.
+            if (original is null &&
+                originalTask.IsCompletedSuccessfully &&
+                !ReferenceEquals(_originalData, originalTask.Result))
+            {
+                originalTask.Result.Dispose();
+            }
+
+            if (processed is null &&
+                processedTask.IsCompletedSuccessfully &&
+                !ReferenceEquals(_processedData, processedTask.Result))
+            {
+                processedTask.Result.Dispose();
+            }
         }
     }
 

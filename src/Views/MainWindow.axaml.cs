@@ -491,8 +491,12 @@ public partial class MainWindow : Window
             ]
         });
 
-        // A cancelled picker sets the path to null. So does a file with no local path.
-        viewModel.WatermarkImagePath = files.FirstOrDefault()?.TryGetLocalPath();
+        // A cancelled picker, or a file with no local path, gives null and keeps the chosen image.
+        var path = files.FirstOrDefault()?.TryGetLocalPath();
+        if (!string.IsNullOrWhiteSpace(path))
+        {
+            viewModel.WatermarkImagePath = path;
+        }
     }
 
     private async void ImportPixelArtPaletteButton_Click(object? sender, RoutedEventArgs e)

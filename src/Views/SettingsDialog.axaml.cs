@@ -142,11 +142,11 @@ public partial class SettingsDialog : Window
             {
                 // On macOS the path goes to "open" as a separate argument; elsewhere the shell
                 // opens the folder path directly.
-                Process.Start(new ProcessStartInfo("open") { UseShellExecute = false, ArgumentList = { path } });
+                Process.Start(new ProcessStartInfo("open") { UseShellExecute = false, ArgumentList = { path } })?.Dispose();
             }
             else
             {
-                Process.Start(new ProcessStartInfo { FileName = path, UseShellExecute = true });
+                Process.Start(new ProcessStartInfo { FileName = path, UseShellExecute = true })?.Dispose();
             }
         }
         catch (Exception exception) when (

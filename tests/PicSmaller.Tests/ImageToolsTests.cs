@@ -1,4 +1,5 @@
 using ImageMagick;
+using ImageMagick.Drawing;
 using PicSmaller.Models;
 using PicSmaller.Services;
 using System.Text;
@@ -141,6 +142,26 @@ public sealed class ImageToolsTests : ImageToolsTestBase
 
         using var output = Ping(result.OutputPath);
         Assert.Equal((100u, 80u), (output.Width, output.Height));
+
+        // A photo stored sideways is cropped upright, around the red square on its left.
+        var sideways = Path.Combine(_folder, "sideways.jpg");
+        using (var photo = new MagickImage(MagickColors.Gray, 320, 240))
+        {
+            photo.Draw(new Drawables().FillColor(MagickColors.Red).Rectangle(20, 90, 80, 150));
+            photo.Rotate(-90);
+            var exif = new ExifProfile();
+            exif.SetValue(ExifTag.Orientation, (ushort)6);
+            photo.SetProfile(exif);
+            photo.Orientation = OrientationType.RightTop;
+            photo.Write(sideways);
+        }
+
+        result = await new ImageResizeService(_workspace).CropAsync(
+            sideways, new ImageCropOptions("Size", 100, 100, 1, 1, "Auto"), default);
+
+        using var upright = new MagickImage(result.OutputPath);
+        var centre = upright.GetPixels().GetPixel(50, 50).ToColor()!;
+        Assert.True(centre.R > 200 && centre.G < 60, centre.ToString());
     }
 
     [Theory]

@@ -95,6 +95,12 @@ public sealed class OptionPanelsTests : IDisposable
         var outputs = await RunAsync(vm);
 
         Assert.Equal([(12u, 8u), (20u, 10u)], outputs.Select(output => (output.Width, output.Height)));
+
+        // An opaque picture has no subject edge, so a subject-only outline leaves it as it was.
+        vm.SetPixelArtOutlineCommand.Execute("Black");
+        vm.SetPixelArtOutlineScopeCommand.Execute("Subject");
+        var outlined = await RunAsync(vm);
+        Assert.All(outlined.Zip(outputs), pair => Assert.Equal(0, pair.First.Compare(pair.Second, ErrorMetric.Absolute)));
     }
 
     [AvaloniaFact]

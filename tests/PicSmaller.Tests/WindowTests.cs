@@ -5,6 +5,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using ImageMagick;
@@ -103,6 +104,19 @@ public sealed class WindowTests : IDisposable
         Assert.Equal($"Original  ·  320 × 240  ·  {file.OriginalSize}", original.Text);
         Assert.Equal($"Processed  ·  320 × 240  ·  {file.ProcessedSize}", processed.Text);
         preview.Close();
+
+        // A HEIF output shows a fast preview first; the full-size one replaces it and frees it.
+        await viewModel.SetActiveFunctionCommand.ExecuteAsync("Convert");
+        await viewModel.SetTargetFormatCommand.ExecuteAsync("HEIC");
+        await viewModel.AddImageFilesAsync([MakeImage("second.jpg", 320, 240)]);
+        await WaitUntilAsync(() => viewModel.Files[1].CanPreviewProcessedOutput);
+        window.GetVisualDescendants().OfType<Button>().Last(button => button.Classes.Contains("previewActionButton"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var heifImage = window.OwnedWindows.OfType<ImagePreviewWindow>().Single().FindControl<Image>("OriginalImage")!;
+        await WaitUntilAsync(() => heifImage.Source is Bitmap);
+        var fast = (Bitmap)heifImage.Source!;
+        await WaitUntilAsync(() => heifImage.Source is Bitmap full && full != fast);
+        Assert.Throws<ObjectDisposedException>(() => fast.PixelSize);
         window.Close();
     }
 
