@@ -123,8 +123,7 @@ public partial class SoftwareUpdateDialog : Window
         });
         try
         {
-            var installerPath = await _updateService.DownloadAsync(_update, progress, cancellation.Token);
-            _installerPath = installerPath;
+            _installerPath = await _updateService.DownloadAsync(_update, progress, cancellation.Token);
 
             // The download can finish after the user closed the dialog; the path is still kept but
             // the closed view is not touched.
