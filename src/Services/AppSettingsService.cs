@@ -47,7 +47,7 @@ public sealed class AppSettingsService
                 var normalized = Normalize(deserialized, defaults);
                 // Only files at version 2 or lower are rewritten, and only when normalizing
                 // changed them; newer files are left untouched.
-                if (deserialized?.Version <= 2 && deserialized != normalized)
+                if (deserialized?.Version <= AppSettings.CurrentVersion && deserialized != normalized)
                 {
                     TryWriteSettings(normalized);
                 }
@@ -80,7 +80,7 @@ public sealed class AppSettingsService
         {
             // Settings from a newer version are never overwritten, so that version's data is not
             // lost.
-            if (settings.Version > 2)
+            if (settings.Version > AppSettings.CurrentVersion)
             {
                 throw new NotSupportedException("Settings created by a newer application version are read-only.");
             }
@@ -104,7 +104,7 @@ public sealed class AppSettingsService
             var current = LoadCurrentSettingsForMerge(knownSettings);
             // Writes nothing when the file is newer than version 2 or the user turned off
             // remembering operation settings.
-            if (current.Version > 2 || !current.SaveLastOperationSettings)
+            if (current.Version > AppSettings.CurrentVersion || !current.SaveLastOperationSettings)
             {
                 return current;
             }
@@ -158,7 +158,7 @@ public sealed class AppSettingsService
 
         return settings with
         {
-            Version = Math.Max(settings.Version, 2),
+            Version = Math.Max(settings.Version, AppSettings.CurrentVersion),
             Language = language,
             TemporaryBasePath = temporaryBasePath,
             LastOperationSettings = settings.SaveLastOperationSettings ? settings.LastOperationSettings : null
