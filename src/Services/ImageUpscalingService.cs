@@ -296,7 +296,7 @@ public sealed class ImageUpscalingService : IDisposable
         {
             GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL,
             ExecutionMode = detailed ? ExecutionMode.ORT_SEQUENTIAL : ExecutionMode.ORT_PARALLEL,
-            IntraOpNumThreads = Math.Clamp(Environment.ProcessorCount - 2, 1, TilePadding),
+            IntraOpNumThreads = Math.Clamp(Environment.ProcessorCount - 2, 1, 16),
             InterOpNumThreads = detailed ? 1 : Math.Clamp(Environment.ProcessorCount / 2, 1, 8)
         };
         return new InferenceSession(modelPath, sessionOptions);
