@@ -229,7 +229,7 @@ public sealed class ImagePixelArtService(TemporaryImageWorkspace temporaryImageW
 
         using var image = new MagickImage();
         image.ReadPixels(opaque, new PixelReadSettings((uint)(opaque.Length / 3), 1, StorageType.Char, PixelMapping.RGB));
-        image.Quantize(new QuantizeSettings { Colors = (uint)Math.Clamp(colorCount, 2, 256), DitherMethod = DitherMethod.No });
+        image.Quantize(new QuantizeSettings { Colors = (uint)Math.Clamp(colorCount, 2, PixelArtPalettes.MaximumColors), DitherMethod = DitherMethod.No });
         return image.Histogram().Keys.Select(static color => $"#{color.R:X2}{color.G:X2}{color.B:X2}").ToArray();
     }
 
