@@ -177,16 +177,16 @@ public sealed class ImageWatermarkRemovalService : IDisposable
             IgnoreAspectRatio = true
         });
 
-        var rgba = detectionImage.GetPixels().ToByteArray(PixelMapping.RGB)
+        var rgb = detectionImage.GetPixels().ToByteArray(PixelMapping.RGB)
             ?? throw new InvalidDataException("The source image has no readable pixel data.");
         int pixelCount = detectionWidth * detectionHeight;
         // Planar CHW layout: all red values, then all green, then all blue, each scaled to 0..1.
         var input = new float[pixelCount * 3];
         for (int i = 0; i < pixelCount; i++)
         {
-            input[i] = rgba[i * 3] / 255f;
-            input[pixelCount + i] = rgba[i * 3 + 1] / 255f;
-            input[pixelCount * 2 + i] = rgba[i * 3 + 2] / 255f;
+            input[i] = rgb[i * 3] / 255f;
+            input[pixelCount + i] = rgb[i * 3 + 1] / 255f;
+            input[pixelCount * 2 + i] = rgb[i * 3 + 2] / 255f;
         }
 
         var segmenterSession = GetSegmenterSession();
@@ -589,10 +589,10 @@ public sealed class ImageWatermarkRemovalService : IDisposable
         {
             byte alpha = blendMask[i];
             if (alpha == 0) continue;
-            int p = i * 4;
-            source[p] = BlendChannel(source[p], repaired[p], alpha);
-            source[p + 1] = BlendChannel(source[p + 1], repaired[p + 1], alpha);
-            source[p + 2] = BlendChannel(source[p + 2], repaired[p + 2], alpha);
+            int offset = i * 4;
+            source[offset] = BlendChannel(source[offset], repaired[offset], alpha);
+            source[offset + 1] = BlendChannel(source[offset + 1], repaired[offset + 1], alpha);
+            source[offset + 2] = BlendChannel(source[offset + 2], repaired[offset + 2], alpha);
         }
 
         image.ReadPixels(source, new PixelReadSettings((uint)width, (uint)height, StorageType.Char, PixelMapping.RGBA));
