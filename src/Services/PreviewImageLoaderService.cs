@@ -174,8 +174,8 @@ public sealed class PreviewImageLoaderService
         byte[] bytes = stream.ToArray();
         return new PreviewImageBufferData(
             bytes,
-            checked((int)width),
-            checked((int)height),
+            width,
+            height,
             new FileInfo(path).Length,
             checked((int)image.Width),
             checked((int)image.Height));
