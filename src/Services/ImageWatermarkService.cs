@@ -197,8 +197,7 @@ public sealed class ImageWatermarkService(TemporaryImageWorkspace temporaryImage
             Color = SKColor.Parse(color),
             Style = SKPaintStyle.Fill
         };
-        var bounds = new SKRect();
-        font.MeasureText(text, out bounds, paint);
+        font.MeasureText(text, out var bounds, paint);
 
         const int padding = 12;
         // Measured bounds are padded by 12 px on each side, and each dimension is at least 1 so
