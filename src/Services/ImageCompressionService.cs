@@ -317,7 +317,7 @@ public sealed class ImageCompressionService
             arguments.Add("-outfile");
             arguments.Add(outputPath);
             arguments.Add(intermediatePath);
-            await _processRunner.RunAsync(mozjpegPath, [.. arguments], cancellationToken)
+            await _processRunner.RunAsync(mozjpegPath, arguments, cancellationToken)
                 .ConfigureAwait(false);
             return "mozjpeg";
         }
@@ -393,7 +393,7 @@ public sealed class ImageCompressionService
 
         try
         {
-            await _processRunner.RunAsync(pngquantPath, [.. arguments], cancellationToken)
+            await _processRunner.RunAsync(pngquantPath, arguments, cancellationToken)
                 .ConfigureAwait(false);
         }
         catch (ExternalProcessException ex) when (ex.ExitCode == 99)
@@ -497,7 +497,7 @@ public sealed class ImageCompressionService
         }
 
         arguments.AddRange([sourcePath, "-o", outputPath]);
-        await _processRunner.RunAsync(gifsiclePath, [.. arguments], cancellationToken).ConfigureAwait(false);
+        await _processRunner.RunAsync(gifsiclePath, arguments, cancellationToken).ConfigureAwait(false);
         return "gifsicle";
     }
 
