@@ -36,7 +36,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                 WatermarkImagePath,
                 WatermarkLayout,
                 WatermarkPosition,
-                ClampOption(WatermarkOpacity, MinimumTargetSizeKilobytes, 90),
+                ClampOption(WatermarkOpacity, 10, 90),
                 ClampOption(WatermarkSizePercent, 6, 24),
                 ClampOption(WatermarkTileSpacing, 70, 160));
 
@@ -138,22 +138,22 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             // Every quality and level setting is clamped before it reaches the conversion service.
             return new ImageConversionOptions(
                 TargetFormat,
-                ClampOption(ConvertJpegQuality, 1, AddFilesUiBatchSize),
+                ClampOption(ConvertJpegQuality, 1, 100),
                 ClampOption(ConvertPngCompressionLevel, 0, 9),
                 ClampOption(ConvertGifColors, 2, 256),
                 ConvertGifDither,
-                ClampOption(ConvertWebpQuality, 1, AddFilesUiBatchSize),
+                ClampOption(ConvertWebpQuality, 1, 100),
                 4,
                 ConvertWebpLossless,
-                ClampOption(ConvertAvifQuality, 1, AddFilesUiBatchSize),
+                ClampOption(ConvertAvifQuality, 1, 100),
                 4,
                 ConvertAvifLossless,
-                ClampOption(ConvertHeifQuality, 1, AddFilesUiBatchSize),
+                ClampOption(ConvertHeifQuality, 1, 100),
                 ConvertTiffCompression,
-                ClampOption(ConvertTiffQuality, 1, AddFilesUiBatchSize))
+                ClampOption(ConvertTiffQuality, 1, 100))
             {
-                Jpeg2000Quality = ClampOption(ConvertJpeg2000Quality, 1, AddFilesUiBatchSize),
-                JxlQuality = ClampOption(ConvertJxlQuality, 1, AddFilesUiBatchSize),
+                Jpeg2000Quality = ClampOption(ConvertJpeg2000Quality, 1, 100),
+                JxlQuality = ClampOption(ConvertJxlQuality, 1, 100),
                 Metadata = ConvertMetadata,
                 BackgroundColor = ConvertBackgroundColor,
                 ReencodeSameFormat = ConvertReencodeSameFormat
