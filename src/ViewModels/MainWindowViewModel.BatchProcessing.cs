@@ -385,7 +385,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             // A dimension is valid only if it parses as an integer and lies between 1 and
             // MaximumDimension, inclusive.
             return int.TryParse(value, out dimension)
-                && dimension is >= 1 and <= MaximumDimension;
+                && dimension is >= MinimumDimension and <= MaximumDimension;
         }
 
         private async Task ResizeImageFileAsync(ImageFileItem item, OperationInput input, ImageResizeOptions options, CancellationToken cancellationToken)

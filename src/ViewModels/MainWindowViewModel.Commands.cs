@@ -203,7 +203,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     private static bool IsDimensionValid(string value)
     {
         return int.TryParse(value, out var dimension)
-               && dimension >= 1
+               && dimension >= MinimumDimension
                && dimension <= MaximumDimension;
     }
 

@@ -396,7 +396,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     /// </summary>
     public string DimensionInputErrorText => _localizationService.Format(
         "validation.dimension.range",
-        ("min", 1),
+        ("min", MinimumDimension),
         ("max", MaximumDimension));
 
     /// <summary>

@@ -426,12 +426,12 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     /// </summary>
     public bool IsResizePercentValid =>
         int.TryParse(ResizePercent, out var percent) &&
-        percent is >= 1 and <= MaximumResizePercent;
+        percent is >= MinimumResizePercent and <= MaximumResizePercent;
 
     public string ResizePercentErrorText =>
         _localizationService.Format(
             "resize.percent.range",
-            ("min", 1),
+            ("min", MinimumResizePercent),
             ("max", MaximumResizePercent));
 
     public Color ResizePadColorValue
@@ -579,7 +579,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     {
         // Same 1..MaximumResizePercent range as IsResizePercentValid, so the error text and option
         // creation agree.
-        return int.TryParse(value, out percent) && percent is >= 1 and <= MaximumResizePercent;
+        return int.TryParse(value, out percent) && percent is >= MinimumResizePercent and <= MaximumResizePercent;
     }
 
     private void ResetResizeOptions()
