@@ -200,7 +200,7 @@ partial class MainWindowViewModel
             PaletteMode = paletteMode,
             PalettePreset = PixelArtPalettePreset,
             PaletteColors = paletteMode == "Custom" ? PixelArtImportedPaletteColors : null,
-            AlphaThreshold = Math.Clamp(ClampOption(PixelArtAlphaThreshold * 255.0 / 100.0, 1, 255), 1, 255),
+            AlphaThreshold = ClampOption(PixelArtAlphaThreshold * 255.0 / 100.0, 1, 255),
             CleanupIsolatedPixels = PixelArtCleanupIsolatedPixels,
             ProcessAllFrames = PixelArtProcessAllFrames
         };
@@ -211,7 +211,7 @@ partial class MainWindowViewModel
         // The same sample file as the output size text. Both must pick the same file, or the shown
         // size will not match.
         var item = Files.FirstOrDefault(item => item.IsReady && !item.HasError && !string.IsNullOrEmpty(item.Dimensions));
-        if (item == null || !TryParseDimensions(item.Dimensions!, out var width, out var height))
+        if (item == null || !TryParseDimensions(item.Dimensions, out var width, out var height))
         {
             return (0, 0);
         }

@@ -406,12 +406,12 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             isRatio ? 1 : secondValue,
             isRatio ? firstValue : 1,
             isRatio ? secondValue : 1,
-            CropPosition!)
+            CropPosition)
         {
             PadWhenSmaller = CropPadWhenSmaller,
-            PadColor = CropPadColor!,
+            PadColor = CropPadColor,
             Quality = ClampOption(CropQuality, 1, 100),
-            Metadata = CropMetadata!
+            Metadata = CropMetadata
         };
         return true;
     }
