@@ -58,17 +58,17 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             List<ImageFileItem> readyFiles = Files.Where(file => file.IsReady && !file.HasError).ToList();
             // GIF and WEBP are the targets handled by the static-stays-static branch. Every other
             // target is handled by the animation-lost branch.
-            bool targetSupportsStaticOnly = TargetFormat is "GIF" or "WEBP";
+            bool targetSupportsAnimation = TargetFormat is "GIF" or "WEBP";
             // When the target is not GIF or WEBP and any ready input is animated, the warning says
             // that animation is lost in that format.
-            if (!targetSupportsStaticOnly && readyFiles.Any(GetCurrentInputIsAnimated))
+            if (!targetSupportsAnimation && readyFiles.Any(GetCurrentInputIsAnimated))
             {
                 return _localizationService.Format("convert.warning.animationLost", ("format", TargetFormat));
             }
 
             // When the target is GIF or WEBP, the warning instead tells the user that static
             // inputs stay static. This check runs only when the first rule did not match.
-            if (targetSupportsStaticOnly && readyFiles.Any(file => !GetCurrentInputIsAnimated(file)))
+            if (targetSupportsAnimation && readyFiles.Any(file => !GetCurrentInputIsAnimated(file)))
             {
                 return _localizationService.Format("convert.warning.staticRemainsStatic", ("format", TargetFormat));
             }
