@@ -335,8 +335,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
             // A source of 128 MiB or more caps the batch at 2 workers. Below that, the configured
             // concurrency applies, still limited by the file count.
-            var extractedBound = sourceBytes >= 128L * 1024 * 1024 ? 2 : OperationConcurrency;
-            return Math.Max(1, Math.Min(values.Count, extractedBound));
+            var sourceSizeBound = sourceBytes >= 128L * 1024 * 1024 ? 2 : OperationConcurrency;
+            return Math.Max(1, Math.Min(values.Count, sourceSizeBound));
         }
 
         private long EstimatePixelArtWorkingBytes(OperationInput input)
