@@ -69,7 +69,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             ResizePercent = NormalizeDimension(settings.ResizePercent, "50");
             ResizeFit = NormalizeChoice(settings.ResizeFit, "Cover", "Stretch", "Cover", "Contain");
             ResizeRatioFit = NormalizeChoice(settings.ResizeRatioFit, "Crop", "Crop", "Stretch");
-            ResizePadColor = NormalizeWatermarkColor(settings.ResizePadColor);
+            ResizePadColor = NormalizeHexColor(settings.ResizePadColor);
             ResizeResampling = NormalizeChoice(settings.ResizeResampling, "Auto", "Auto", "Smooth", "Sharp");
             ResizeQuality = NormalizeRange(settings.ResizeQuality, 1, 100, 92);
             ResizeMetadata = NormalizeChoice(settings.ResizeMetadata, "ColorProfile", "All", "ColorProfile", "None");
@@ -81,7 +81,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             CropWidth = NormalizeDimension(settings.CropWidth, "400");
             CropHeight = NormalizeDimension(settings.CropHeight, "300");
             CropPadWhenSmaller = settings.CropPadWhenSmaller;
-            CropPadColor = NormalizeWatermarkColor(settings.CropPadColor);
+            CropPadColor = NormalizeHexColor(settings.CropPadColor);
             CropQuality = NormalizeRange(settings.CropQuality, 1, 100, 92);
             CropMetadata = NormalizeChoice(settings.CropMetadata, "ColorProfile", "All", "ColorProfile", "None");
             TargetFormat = NormalizeChoice(settings.TargetFormat, "JPEG", ConvertFormats.ToArray());
@@ -108,7 +108,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             ConvertJpeg2000Quality = NormalizeRange(settings.ConvertJpeg2000Quality, 1, 100, 90);
             ConvertJxlQuality = NormalizeRange(settings.ConvertJxlQuality, 1, 100, 90);
             ConvertMetadata = NormalizeChoice(settings.ConvertMetadata, "ColorProfile", "All", "ColorProfile", "None");
-            ConvertBackgroundColor = NormalizeWatermarkColor(settings.ConvertBackgroundColor);
+            ConvertBackgroundColor = NormalizeHexColor(settings.ConvertBackgroundColor);
             ConvertReencodeSameFormat = settings.ConvertReencodeSameFormat;
             WatermarkType = NormalizeChoice(settings.WatermarkType, "Text", "Text", "Image");
             // The image watermark is gated the same way: a saved "Image" type drops to "Text" when
@@ -121,7 +121,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             WatermarkFontFamily = SystemFontFamilies.Contains(settings.WatermarkFontFamily, StringComparer.OrdinalIgnoreCase)
                 ? settings.WatermarkFontFamily
                 : SystemFontFamilies.FirstOrDefault() ?? "sans-serif";
-            WatermarkTextColor = NormalizeWatermarkColor(settings.WatermarkTextColor);
+            WatermarkTextColor = NormalizeHexColor(settings.WatermarkTextColor);
             WatermarkImagePath = settings.WatermarkImagePath;
             WatermarkLayout = NormalizeChoice(settings.WatermarkLayout, "Single", "Single", "Tile");
             WatermarkPosition = NormalizeChoice(settings.WatermarkPosition, "BottomRight", "TopLeft", "TopRight", "Center", "BottomLeft", "BottomRight");
@@ -142,7 +142,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             // Colour counts are limited to powers of two from 4 to 256; anything else becomes 32.
             PixelArtColorCount = settings.PixelArtColorCount is 4 or 8 or 16 or 32 or 64 or 128 or 256 ? settings.PixelArtColorCount : 32;
             PixelArtUseCustomColor = settings.PixelArtUseCustomColor;
-            PixelArtCustomColor = NormalizeWatermarkColor(settings.PixelArtCustomColor);
+            PixelArtCustomColor = NormalizeHexColor(settings.PixelArtCustomColor);
             PixelArtDetail = NormalizeRange(settings.PixelArtDetail, 0, 100, 50);
             PixelArtDithering = NormalizeChoice(settings.PixelArtDithering, "None", "None", "FloydSteinberg", "Atkinson", "Bayer", "BayerCoarse", "BayerFine", "BlueNoise");
             PixelArtDitheringStrength = NormalizeRange(settings.PixelArtDitheringStrength, 0, 100, 50);
@@ -230,7 +230,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     /// Any parseable colour is rewritten as #RRGGBB, so alpha is dropped; for example "#80FF0000"
     /// becomes "#FF0000". Unparseable input yields the selected-foreground colour.
     /// </summary>
-    private static string NormalizeWatermarkColor(string value)
+    private static string NormalizeHexColor(string value)
     {
         return Color.TryParse(value, out var parsedColor)
             ? $"#{parsedColor.R:X2}{parsedColor.G:X2}{parsedColor.B:X2}"
