@@ -773,9 +773,9 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                 DeleteReplacedResult(input, result.OutputPath);
                 // A run in which no watermark was found still counts as success, but it gets its
                 // own status text.
-                var resultKey = result.WatermarkDetected ? "file.status.watermarkRemoved" : "file.status.noWatermarkDetected";
-                var operationKeyResult = result.WatermarkDetected ? "file.operation.watermarkRemoved" : "file.operation.noWatermarkDetected";
-                SetFileText(item, resultKey, operationKeyResult);
+                var statusKey = result.WatermarkDetected ? "file.status.watermarkRemoved" : "file.status.noWatermarkDetected";
+                var operationInfoKey = result.WatermarkDetected ? "file.operation.watermarkRemoved" : "file.operation.noWatermarkDetected";
+                SetFileText(item, statusKey, operationInfoKey);
                 item.IsReady = true;
                 item.HasError = false;
             }
