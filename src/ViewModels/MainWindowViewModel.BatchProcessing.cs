@@ -36,7 +36,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                 WatermarkImagePath,
                 WatermarkLayout,
                 WatermarkPosition,
-                ClampOption(WatermarkOpacity, MinimumTargetSizeKilobytes, 90),
+                ClampOption(WatermarkOpacity, 10, 90),
                 ClampOption(WatermarkSizePercent, 6, 24),
                 ClampOption(WatermarkTileSpacing, 70, 160));
 
@@ -138,22 +138,22 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             // Every quality and level setting is clamped before it reaches the conversion service.
             return new ImageConversionOptions(
                 TargetFormat,
-                ClampOption(ConvertJpegQuality, 1, AddFilesUiBatchSize),
+                ClampOption(ConvertJpegQuality, 1, 100),
                 ClampOption(ConvertPngCompressionLevel, 0, 9),
                 ClampOption(ConvertGifColors, 2, 256),
                 ConvertGifDither,
-                ClampOption(ConvertWebpQuality, 1, AddFilesUiBatchSize),
+                ClampOption(ConvertWebpQuality, 1, 100),
                 4,
                 ConvertWebpLossless,
-                ClampOption(ConvertAvifQuality, 1, AddFilesUiBatchSize),
+                ClampOption(ConvertAvifQuality, 1, 100),
                 4,
                 ConvertAvifLossless,
-                ClampOption(ConvertHeifQuality, 1, AddFilesUiBatchSize),
+                ClampOption(ConvertHeifQuality, 1, 100),
                 ConvertTiffCompression,
-                ClampOption(ConvertTiffQuality, 1, AddFilesUiBatchSize))
+                ClampOption(ConvertTiffQuality, 1, 100))
             {
-                Jpeg2000Quality = ClampOption(ConvertJpeg2000Quality, 1, AddFilesUiBatchSize),
-                JxlQuality = ClampOption(ConvertJxlQuality, 1, AddFilesUiBatchSize),
+                Jpeg2000Quality = ClampOption(ConvertJpeg2000Quality, 1, 100),
+                JxlQuality = ClampOption(ConvertJxlQuality, 1, 100),
                 Metadata = ConvertMetadata,
                 BackgroundColor = ConvertBackgroundColor,
                 ReencodeSameFormat = ConvertReencodeSameFormat
@@ -335,8 +335,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
 
             // A source of 128 MiB or more caps the batch at 2 workers. Below that, the configured
             // concurrency applies, still limited by the file count.
-            var extractedBound = sourceBytes >= 128L * 1024 * 1024 ? 2 : OperationConcurrency;
-            return Math.Max(1, Math.Min(values.Count, extractedBound));
+            var sourceSizeBound = sourceBytes >= 128L * 1024 * 1024 ? 2 : OperationConcurrency;
+            return Math.Max(1, Math.Min(values.Count, sourceSizeBound));
         }
 
         private long EstimatePixelArtWorkingBytes(OperationInput input)
@@ -385,7 +385,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             // A dimension is valid only if it parses as an integer and lies between 1 and
             // MaximumDimension, inclusive.
             return int.TryParse(value, out dimension)
-                && dimension is >= 1 and <= MaximumDimension;
+                && dimension is >= MinimumDimension and <= MaximumDimension;
         }
 
         private async Task ResizeImageFileAsync(ImageFileItem item, OperationInput input, ImageResizeOptions options, CancellationToken cancellationToken)
@@ -773,9 +773,9 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                 DeleteReplacedResult(input, result.OutputPath);
                 // A run in which no watermark was found still counts as success, but it gets its
                 // own status text.
-                var resultKey = result.WatermarkDetected ? "file.status.watermarkRemoved" : "file.status.noWatermarkDetected";
-                var operationKeyResult = result.WatermarkDetected ? "file.operation.watermarkRemoved" : "file.operation.noWatermarkDetected";
-                SetFileText(item, resultKey, operationKeyResult);
+                var statusKey = result.WatermarkDetected ? "file.status.watermarkRemoved" : "file.status.noWatermarkDetected";
+                var operationInfoKey = result.WatermarkDetected ? "file.operation.watermarkRemoved" : "file.operation.noWatermarkDetected";
+                SetFileText(item, statusKey, operationInfoKey);
                 item.IsReady = true;
                 item.HasError = false;
             }
