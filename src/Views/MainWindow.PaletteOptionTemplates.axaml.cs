@@ -1,5 +1,3 @@
-#pragma warning disable 1591
-
 namespace PicSmaller.Views {
     using Avalonia;
     using Avalonia.Automation;
@@ -8,12 +6,8 @@ namespace PicSmaller.Views {
     using Avalonia.Data;
     using Avalonia.Layout;
     using PicSmaller.ViewModels;
-    
-    
-    /// <summary>
-    /// MainWindow
-    /// </summary>
-    public partial class MainWindow : global::Avalonia.Controls.Window {
+
+    public partial class MainWindow : Window {
         private static partial class PaletteOptionTemplates {
             public static Button BuildPaletteOptionButton()
             {
